@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Obrotro.Health.api;
 using Obrotro.Health.Utilities;
-using Obrotro.NetHealth.Messages;
+using Message = Obrotro.NetHealth.Messages.Message;
 using System.Collections.Generic;
 using System.Timers;
 using Common = Obrotro.Health.Common;

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using Obrotro.Health.api;
 using Obrotro.Health.BusinessLogic;
 using Obrotro.Health.Utilities;
-using Obrotro.NetHealth.Messages;
+using Message = Obrotro.NetHealth.Messages.Message;
 using System.Globalization;
 using Obrotro.Health.Common;
 using System.Linq;

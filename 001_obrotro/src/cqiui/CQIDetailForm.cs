@@ -76,6 +76,7 @@ namespace obrotro.cqiui
         /// </summary>
         public CQIDetailForm(CQINotifier parent)
         {
+            InitializeComponent();
             Parent = parent;
 
             SetStyle(ControlStyles.OptimizedDoubleBuffer, true);

@@ -1,6 +1,6 @@
 using Obrotro.Health.Common;
 
-namespace Obrotro.Health.BusinessLogic
+namespace Obrotro.Health.api
 {
     public class CQINotifierData
     {
@@ -50,7 +50,7 @@ namespace Obrotro.Health.BusinessLogic
         #endregion Constructors
 
         #region Properties
-        public ConnectionStrength ConnectionStrength { get; set; }
+        public SessionState ICAState { get; set; }
 
         /// <summary>
         /// These fields are not tracked by the change flag. Writing to them never affects

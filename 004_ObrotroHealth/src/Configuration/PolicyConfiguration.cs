@@ -8,7 +8,7 @@ using System.Diagnostics;
 using Obrotro.Health.Common;
 using Microsoft.Win32;
 
-namespace Obrotro.Health.Configuration
+namespace Obrotro.Health.api
 {
     /// <summary>
     /// This class should contain all of the hard coded policy settings.

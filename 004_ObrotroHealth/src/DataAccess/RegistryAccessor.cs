@@ -8,7 +8,7 @@ namespace Obrotro.Health.DataAccess
     /// Every registry read passes through the replaceable GetValueMethod delegate; writes go
     /// straight to the registry.
     /// </summary>
-    public class RegistryAccessor
+    public static class RegistryAccessor
     {
         #region Delegate_GetValueMethod
         /// <summary>
@@ -60,7 +60,7 @@ namespace Obrotro.Health.DataAccess
         /// <param name="subKeyName">The registry key.</param>
         /// <param name="valueName">The registry value.</param>
         /// <returns>The Registry Value (be sure to Convert it into the proper return type).</returns>
-        public static object GetValue(RegistryKey[] rkArray, string subKeyName, string valueName)
+        public static object GetValue(this RegistryKey[] rkArray, string subKeyName, string valueName)
         {
             // Keys are tried in array order and the first non-null value wins, so earlier keys
             // take precedence. With the default implementation, a null entry returns null and is
@@ -154,7 +154,7 @@ namespace Obrotro.Health.DataAccess
         /// <param name="defaultValue">The default value to return.</param>
         /// <returns>The Value, or defaultValue if Value could not be Retrieved.</returns>
         /// <remarks>This method only works for int and bool types.</remarks>
-        public static T GetValue<T>(RegistryKey[] rkArray, string subKeyName, string valueName, T defaultValue) where T : struct
+        public static T GetValue<T>(this RegistryKey[] rkArray, string subKeyName, string valueName, T defaultValue) where T : struct
         {
             T retVal = defaultValue;
             // The lookup uses a null default so that "missing" can be detected; defaultValue is

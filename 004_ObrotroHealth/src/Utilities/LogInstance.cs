@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 namespace Obrotro.Health.Utilities
 {
@@ -15,7 +15,7 @@ namespace Obrotro.Health.Utilities
     using System.Collections.Generic;
     using System.Configuration;
     using System.Diagnostics;
-    using Microsoft.Diagnostics.Tracing;
+    using System.Diagnostics.Tracing;
     using System.Globalization;
     using System.IO;
     using System.Linq;

@@ -19,6 +19,14 @@ namespace Obrotro.Health.Utilities
         private static readonly object lockObject = new object();
 
         /// <summary>
+        /// Log levels of the traces that follow a function's steps
+        /// </summary>
+        public static class MessageLevel
+        {
+            public const int Function = 16;
+        }
+
+        /// <summary>
         /// Singleton instance of the log instance. The same instance can be used to trace debug, information, warning and error messages.
         /// There can be multiple instances of the log class.
         /// </summary>

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 
 using Obrotro.Health.Utilities;
-using Win32API;
+using Obrotro.Health.api.Win32API;
 
 namespace Obrotro.Health.api
 {

@@ -1,0 +1,26 @@
+namespace Obrotro.Health.Common
+{
+    /// <summary>
+    /// Image the notifier shows for a state
+    /// </summary>
+    public enum NotificationImage
+    {
+        NoData,
+        Green,
+        Yellow,
+        Red
+    }
+
+    /// <summary>
+    /// Tray icon for a state; Yellow and NoData are the Orange and Gray icons
+    /// </summary>
+    public enum TrayIcon
+    {
+        Gray,
+        Green,
+        Orange,
+        Red,
+        Yellow = Orange,
+        NoData = Gray
+    }
+}
