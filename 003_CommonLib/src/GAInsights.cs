@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Net;
@@ -18,8 +19,9 @@ namespace CommonLib
     {
         private string v, tid1, tid2, cid,did, appName, appVersion;
         private static GAInsights mGA = null;
-        static readonly string gaAddress = "https://www.google-analytics.com/collect";
-        static readonly string gaBatchAddress = "https://www.google-analytics.com/batch";
+        // App settings GACollectAddress and GABatchAddress point the hits elsewhere, e.g. at this machine.
+        static readonly string gaAddress = ConfigurationManager.AppSettings["GACollectAddress"] ?? "https://www.google-analytics.com/collect";
+        static readonly string gaBatchAddress = ConfigurationManager.AppSettings["GABatchAddress"] ?? "https://www.google-analytics.com/batch";
         static readonly int MAX_SIZE_OF_SINGLE_PAYLOAD = 8 * 1024;
         static readonly int MAX_SIZE_OF_ALL_PAYLOAD = 8 * 2 * 1024;
         static readonly int MAX_BATCH_COUNT = 20;
@@ -321,8 +323,8 @@ namespace CommonLib
             string[] bodies = GetRawBodyData(datapoints);
             HttpStatusCode code = HttpStatusCode.OK;
             // Sends each payload in turn and stops at the first non-OK status, so the second
-            // payload is only sent if the first succeeded.
-            foreach (string body in bodies)
+            // payload is only sent if the first succeeded. A single track id has no second payload.
+            foreach (string body in bodies.Where(b => b != null))
             {
                 code = HttpPost(gaAddress, body, timeout);
                 if (code != HttpStatusCode.OK)

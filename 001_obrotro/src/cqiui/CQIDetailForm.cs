@@ -420,6 +420,8 @@ namespace obrotro.cqiui
         /// </summary>
         private void DetailForm_LoseFocus(object sender, EventArgs e)
         {
+            // Closing a focused form raises LostFocus again on Mono; one close is enough.
+            LostFocus -= DetailForm_LoseFocus;
             Parent.CqiData.isDetailFrmOn = false;
             Close();
             Parent.frmDetail = null;

@@ -23,7 +23,7 @@ namespace obrotro.cqiui
     {
         private const int NotifierWidth = 320;
         private const int NotifierHeight = 110;
-        private const int HideAfterMilliseconds = 15000;
+        private const int HideAfterMilliseconds = 30000;
 
         private NotifierForm mNotifierForm;
         private Timer mHideTimer;

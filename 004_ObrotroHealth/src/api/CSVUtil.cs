@@ -54,7 +54,14 @@ namespace Obrotro.Health.api
                     // handled before rows are appended.
                     Utility.CheckCSVFileSizeAndDelete(logFileName);
 
-                    ConfigurationManager.AppSettings.Set("CSVFileName", logFileName);
+                    try
+                    {
+                        ConfigurationManager.AppSettings.Set("CSVFileName", logFileName);
+                    }
+                    catch (NotSupportedException)
+                    {
+                        // Read-only app settings (Mono): the file name is kept in mFileName alone.
+                    }
 
                     mDataToCSV = true;
                     mFileName = logFileName;

@@ -329,7 +329,7 @@ namespace Obrotro.Health.api
                 ClientAddress = (string)sessionKey.GetValue("ClientAddress");
                 ClientVersion = ConvertVersionString((string)sessionKey.GetValue("ClientVersion"));
                 Platform = mPlatformId.GetDescription();
-                AppNames = (List<string>)sessionKey.GetValue("AppName");
+                AppNames = ((string[])sessionKey.GetValue("AppName"))?.ToList();
                 PublishedName = (string)sessionKey.GetValue("PublishedName");
                 ProtocolType = GetSessionProtocol(SessionID);
 

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO.MemoryMappedFiles;
+using Newtonsoft.Json;
+using Obrotro.Health.api;
+using Obrotro.Health.Common;
+using Obrotro.NetHealth.Messages;
+using Xunit;
+
+namespace Obrotro.NetHealth.Tests
+{
+    public class MemorySectionWalkerTests
+    {
+        private const int ViewSize = 2 * 1024 * 1024 + 2048;
+        private const int CTOffset = 2 * 1024;
+        private const int CTYesterdayOffset = 1024 * 1024 + 50 * 1024;
+
+        private static void WriteSection(MemoryMappedViewAccessor view, long offset, int timeStamp, string text)
+        {
+            view.Write(offset, timeStamp);
+            view.Write(offset + 4, text.Length);
+            view.WriteArray(offset + 8, text.ToCharArray(), 0, text.Length);
+        }
+
+        private static string Metrics(SessionState state, int rtt, int latency, bool isUDP)
+        {
+            return JsonConvert.SerializeObject(new Dictionary<string, CQIMetricsUI>
+            {
+                { "0", new CQIMetricsUI { ICAState = state, rtt = rtt, Latency = latency, IsUDP = isUDP } }
+            });
+        }
+
+        /// <summary>
+        /// The service's sections: the CT section's age picks CT (8 to 22 s) or CT_Yesterday
+        /// </summary>
+        private static void Publish(MemoryMappedViewAccessor view, int ageOfCT, string ct, string ctYesterday)
+        {
+            int now = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            WriteSection(view, 0, now, "{}");
+            WriteSection(view, CTOffset, now - ageOfCT, ct);
+            WriteSection(view, CTYesterdayOffset, now - ageOfCT, ctYesterday);
+        }
+
+        [Fact]
+        public void DoTaskNotifiesThisSessionsFirstStateAndEachChange()
+        {
+            TestHost.SeedSession(1);
+            var raised = new List<bool>();
+            StateChangeCallbackDelegate handler = openedByUser => raised.Add(openedByUser);
+            using (var mmf = MemoryMappedFile.CreateNew("Global\\CQIMmfNkgCse", ViewSize))
+            using (var view = mmf.CreateViewAccessor(0, ViewSize))
+            {
+                MemorySectionWalker.NotificationEvent += handler;
+                try
+                {
+                    MemorySectionWalker walker = MemorySectionWalker.Instance;
+                    CQINotifierData data = CQINotifierData.Instance;
+                    string poor = Metrics(SessionState.Poor, 400, 400, false);
+
+                    Publish(view, 10, Metrics(SessionState.WEAKST, 250, 200, true), poor);
+                    walker.DoTask();
+                    Assert.Equal(new[] { false }, raised);
+                    Assert.Equal(SessionState.Weak, data.ICAState);
+                    Assert.Equal(Message.WeakConnectionTitle, data.NotificationTitle);
+                    Assert.Equal(PolicyConfiguration.Instance.WeakConnectionNotificationMsg, data.NotificationMessage);
+                    Assert.Equal(NotificationImage.Yellow, data.NotificationImageName);
+                    Assert.Equal(TrayIcon.Orange, data.TrayResourcename);
+                    Assert.Equal(new[] { "EDT", "250", "200" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
+
+                    walker.DoTask();
+                    Assert.Single(raised);
+
+                    // 3 s old: CT_Yesterday is read; a busy state reaches the UI as Busy.
+                    Publish(view, 3, poor, Metrics(SessionState.STRONGGFGG, 90, 60, false));
+                    walker.DoTask();
+                    Assert.Equal(2, raised.Count);
+                    Assert.Equal(SessionState.Busy, data.ICAState);
+                    Assert.Equal(Message.GraphicRichMsg, data.NotificationMessage);
+
+                    // Older than 30 s, or not stamped at all: nothing is read.
+                    Publish(view, 40, poor, poor);
+                    walker.DoTask();
+                    Publish(view, 0, poor, poor);
+                    walker.DoTask();
+                    Assert.Equal(2, raised.Count);
+
+                    Publish(view, 15, Metrics(SessionState.NODATAST, 0, 0, true), poor);
+                    walker.DoTask();
+                    Assert.Equal(3, raised.Count);
+                    Assert.Equal(Message.NoDataTitle, data.NotificationTitle);
+                    Assert.Equal(TrayIcon.Gray, data.TrayResourcename);
+                    Assert.Equal(new[] { "???", "???", "???" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
+                }
+                finally
+                {
+                    MemorySectionWalker.NotificationEvent -= handler;
+                    TestHost.RemoveSession();
+                }
+            }
+        }
+    }
+}
