@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The start command: stubs/run.sh [host-data.json]. Builds when needed, starts Xvfb and a system
-# tray (trayer) when there is no display, and starts the CQI service
-# stand-in, which runs NetHealth.
+# tray (trayer, at the top right) when there is no display, and starts the CQI service stand-in,
+# which runs NetHealth.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 hostdata="$(realpath "${1:-$root/stubs/hostdata/desktop.json}")"
@@ -17,7 +17,7 @@ if [ -z "${DISPLAY:-}" ]; then
     # Mono does not start a form minimized, and with no window manager minimized is unmapped:
     # NetHealth's hidden host form is unmapped once it shows.
     xdotool search --sync --name '^Form1$' windowunmap >/dev/null 2>&1 &
-    trayer --edge bottom --align right --widthtype request --height 24 --transparent false --tint 0x333333 &
+    trayer --edge top --align right --widthtype request --height 24 --transparent false --tint 0x333333 &
     echo "Started Xvfb on $DISPLAY with a system tray"
 fi
 

@@ -59,8 +59,9 @@ namespace obrotro.cqiui
             {
                 Tray.Visible = false;
                 // Register the hotkey for popping up the notification
-                NativeAPI.RegisterHotKey(Handle, HotkeyId, NativeAPI.Modifiers.MOD_ALT | NativeAPI.Modifiers.MOD_CONTROL,
+                bool hotkeyRegistered = NativeAPI.RegisterHotKey(Handle, HotkeyId, NativeAPI.Modifiers.MOD_ALT | NativeAPI.Modifiers.MOD_CONTROL,
                     Keys.H);
+                Logger.TraceMsg(MethodBase.GetCurrentMethod().Name, "Hotkey Ctrl+Alt+H registered: {0}", hotkeyRegistered);
             }
 
             CommonUtils.RemoveIdleMemoryPages();
