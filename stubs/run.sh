@@ -22,7 +22,6 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 source "$root/stubs/env.sh"
-export NETHEALTH_HOST_DATA="$hostdata"
 echo "Log: $TEMP/Obrotro/CQI/NetHealth.log"
 mono "$root/stubs/out/CQIService/CQIService.exe" "$hostdata" &
 wait $!
