@@ -38,6 +38,9 @@ namespace Obrotro.CQIService
         {
             // A VDA removes an ICA session's keys when the session ends, so those of earlier runs go.
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro\Ica\Session", false);
+            // The policies in force are the host data's alone; the user's own choices stay.
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\Obrotro", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Policies\Obrotro", false);
             foreach (JProperty key in ((JObject)mData["Registry"]).Properties())
             {
                 string[] path = key.Name.Split(new[] { '\\' }, 2);
