@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO.MemoryMappedFiles;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Obrotro.Health.api;
 using Obrotro.Health.Common;
+using Obrotro.Health.Utilities;
 using Obrotro.NetHealth.Messages;
 using Xunit;
 
@@ -11,7 +15,6 @@ namespace Obrotro.NetHealth.Tests
 {
     public class MemorySectionWalkerTests
     {
-        private const int ViewSize = 2 * 1024 * 1024 + 2048;
         private const int CTOffset = 2 * 1024;
         private const int CTYesterdayOffset = 1024 * 1024 + 50 * 1024;
 
@@ -47,55 +50,113 @@ namespace Obrotro.NetHealth.Tests
             TestHost.SeedSession(1);
             var raised = new List<bool>();
             StateChangeCallbackDelegate handler = openedByUser => raised.Add(openedByUser);
-            using (var mmf = MemoryMappedFile.CreateNew("Global\\CQIMmfNkgCse", ViewSize))
-            using (var view = mmf.CreateViewAccessor(0, ViewSize))
+            MemoryMappedViewAccessor view = TestHost.Section;
+            MemorySectionWalker.NotificationEvent += handler;
+            try
             {
-                MemorySectionWalker.NotificationEvent += handler;
-                try
+                MemorySectionWalker walker = MemorySectionWalker.Instance;
+                CQINotifierData data = CQINotifierData.Instance;
+                string poor = Metrics(SessionState.Poor, 400, 400, false);
+
+                Publish(view, 10, Metrics(SessionState.WEAKST, 250, 200, true), poor);
+                walker.DoTask();
+                Assert.Equal(new[] { false }, raised);
+                Assert.Equal(SessionState.Weak, data.ICAState);
+                Assert.Equal(Message.WeakConnectionTitle, data.NotificationTitle);
+                Assert.Equal(PolicyConfiguration.Instance.WeakConnectionNotificationMsg, data.NotificationMessage);
+                Assert.Equal(NotificationImage.Yellow, data.NotificationImageName);
+                Assert.Equal(TrayIcon.Orange, data.TrayResourcename);
+                Assert.Equal(new[] { "EDT", "250", "200" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
+
+                walker.DoTask();
+                Assert.Single(raised);
+
+                // 3 s old: CT_Yesterday is read; a busy state reaches the UI as Busy.
+                Publish(view, 3, poor, Metrics(SessionState.STRONGGFGG, 90, 60, false));
+                walker.DoTask();
+                Assert.Equal(2, raised.Count);
+                Assert.Equal(SessionState.Busy, data.ICAState);
+                Assert.Equal(Message.GraphicRichMsg, data.NotificationMessage);
+
+                // Older than 30 s, or not stamped at all: nothing is read.
+                Publish(view, 40, poor, poor);
+                walker.DoTask();
+                Publish(view, 0, poor, poor);
+                walker.DoTask();
+                Assert.Equal(2, raised.Count);
+
+                Publish(view, 15, Metrics(SessionState.NODATAST, 0, 0, true), poor);
+                walker.DoTask();
+                Assert.Equal(3, raised.Count);
+                Assert.Equal(Message.NoDataTitle, data.NotificationTitle);
+                Assert.Equal(TrayIcon.Gray, data.TrayResourcename);
+                Assert.Equal(new[] { "???", "???", "???" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
+            }
+            finally
+            {
+                MemorySectionWalker.NotificationEvent -= handler;
+                TestHost.RemoveSession();
+            }
+        }
+
+        /// <summary>
+        /// Signals when the program logs that it leaves the data collection disabled
+        /// </summary>
+        private class DisablingSink : ILogSink
+        {
+            public readonly ManualResetEventSlim Disabled = new ManualResetEventSlim();
+
+            public void TraceEntryExit(string traceMessage, params object[] args) { }
+            public void TraceEntryExit(int level, string traceMessage, params object[] args) { }
+            public void TraceMsg(string traceMessage, params object[] args) { }
+            public void TraceMsg(int level, string traceMessage, params object[] args)
+            {
+                if (traceMessage.Contains("Disabling the data collection"))
                 {
-                    MemorySectionWalker walker = MemorySectionWalker.Instance;
-                    CQINotifierData data = CQINotifierData.Instance;
-                    string poor = Metrics(SessionState.Poor, 400, 400, false);
-
-                    Publish(view, 10, Metrics(SessionState.WEAKST, 250, 200, true), poor);
-                    walker.DoTask();
-                    Assert.Equal(new[] { false }, raised);
-                    Assert.Equal(SessionState.Weak, data.ICAState);
-                    Assert.Equal(Message.WeakConnectionTitle, data.NotificationTitle);
-                    Assert.Equal(PolicyConfiguration.Instance.WeakConnectionNotificationMsg, data.NotificationMessage);
-                    Assert.Equal(NotificationImage.Yellow, data.NotificationImageName);
-                    Assert.Equal(TrayIcon.Orange, data.TrayResourcename);
-                    Assert.Equal(new[] { "EDT", "250", "200" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
-
-                    walker.DoTask();
-                    Assert.Single(raised);
-
-                    // 3 s old: CT_Yesterday is read; a busy state reaches the UI as Busy.
-                    Publish(view, 3, poor, Metrics(SessionState.STRONGGFGG, 90, 60, false));
-                    walker.DoTask();
-                    Assert.Equal(2, raised.Count);
-                    Assert.Equal(SessionState.Busy, data.ICAState);
-                    Assert.Equal(Message.GraphicRichMsg, data.NotificationMessage);
-
-                    // Older than 30 s, or not stamped at all: nothing is read.
-                    Publish(view, 40, poor, poor);
-                    walker.DoTask();
-                    Publish(view, 0, poor, poor);
-                    walker.DoTask();
-                    Assert.Equal(2, raised.Count);
-
-                    Publish(view, 15, Metrics(SessionState.NODATAST, 0, 0, true), poor);
-                    walker.DoTask();
-                    Assert.Equal(3, raised.Count);
-                    Assert.Equal(Message.NoDataTitle, data.NotificationTitle);
-                    Assert.Equal(TrayIcon.Gray, data.TrayResourcename);
-                    Assert.Equal(new[] { "???", "???", "???" }, new[] { data.ProtocolValue, data.ICARTTValue, data.LatencyValue });
+                    Disabled.Set();
                 }
-                finally
-                {
-                    MemorySectionWalker.NotificationEvent -= handler;
-                    TestHost.RemoveSession();
-                }
+            }
+            public void TraceErr(string traceMessage, params object[] args) { }
+            public void TracePerformance(string traceMessage, params object[] args) { }
+        }
+
+        [Fact]
+        public void SessionLockStopsThePollingAndUnlockResumesItInAnICASessionOnly()
+        {
+            TestHost.SeedSession(1);
+            TestHost.UseHostData("ICA");
+            var sink = new DisablingSink();
+            Logger.Init("NetHealth.Tests");
+            Logger.FixedLogSink = sink;
+            MemoryMappedViewAccessor section = TestHost.Section;
+            MemorySectionWalker walker = MemorySectionWalker.Instance;
+            var timer = (System.Timers.Timer)typeof(MemorySectionWalker)
+                .GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(walker);
+            MethodInfo handler = typeof(MemorySectionWalker)
+                .GetMethod("SystemEvents_SessionSwitch", BindingFlags.NonPublic | BindingFlags.Instance);
+            Action<SessionSwitchReason> raise =
+                reason => handler.Invoke(walker, new object[] { null, new SessionSwitchEventArgs(reason) });
+            try
+            {
+                walker.start();
+
+                raise(SessionSwitchReason.SessionLock);
+                Assert.True(SpinWait.SpinUntil(() => !timer.Enabled, 5000));
+
+                TestHost.UseHostData("RDP");
+                raise(SessionSwitchReason.SessionUnlock);
+                Assert.True(sink.Disabled.Wait(5000));
+                Assert.False(timer.Enabled);
+
+                TestHost.UseHostData("ICA");
+                raise(SessionSwitchReason.SessionUnlock);
+                Assert.True(SpinWait.SpinUntil(() => timer.Enabled, 5000));
+            }
+            finally
+            {
+                walker.stop();
+                Logger.FixedLogSink = null;
+                TestHost.RemoveSession();
             }
         }
     }

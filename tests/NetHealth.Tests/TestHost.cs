@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.MemoryMappedFiles;
 using Microsoft.Win32;
 using Xunit;
 
@@ -16,6 +17,15 @@ namespace Obrotro.NetHealth.Tests
     {
         public const string SessionKey = @"SOFTWARE\Obrotro\Ica\Session\0\Connection";
         public const string VDAKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Virtual Desktop Agent";
+        public const int ViewSize = 2 * 1024 * 1024 + 2048;
+
+        private static readonly MemoryMappedFile mSection = MemoryMappedFile.CreateNew("Global\\CQIMmfNkgCse", ViewSize);
+
+        /// <summary>
+        /// The service's shared memory section, created once: the walker singleton maps it when a
+        /// test first uses the walker, and keeps that mapping
+        /// </summary>
+        public static readonly MemoryMappedViewAccessor Section = mSection.CreateViewAccessor(0, ViewSize);
 
         /// <summary>
         /// Writes host data with the given protocol and WMI part, and points the stand-ins at it.
