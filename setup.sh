@@ -4,4 +4,4 @@ set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
 apt-get install -y -qq mono-runtime mono-devel libmono-system-windows-forms4.0-cil libmono-system-management4.0-cil \
-    gcc libx11-dev xvfb xauth trayer xdotool imagemagick x11-utils x11-apps >/dev/null
+    gcc libx11-dev libxres-dev xvfb xauth trayer xdotool imagemagick x11-utils x11-apps >/dev/null

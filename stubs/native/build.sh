@@ -29,8 +29,8 @@ lib wtsapi32 wtsapi32.c hostdata.c
 lib shlwapi  shlwapi.c hostdata.c
 lib wfapi64  wfapi.c hostdata.c
 ln -sfn libwfapi64.so "$out/libwfapi.so"
-lib user32   user32.c x11win.c -lX11
-lib dwmapi   dwmapi.c x11win.c -lX11
+lib user32   user32.c x11win.c -lX11 -lXRes -lpthread
+lib dwmapi   dwmapi.c x11win.c -lX11 -lXRes -lpthread
 
 # mono.config: the system entries, with our maps added before </configuration>.
 [[ -r "$system_config" ]] || { echo "build.sh: cannot read $system_config" >&2; exit 1; }

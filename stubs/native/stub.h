@@ -42,9 +42,22 @@ int host_server_os(void);
 unsigned long x_focus_toplevel(void);
 /* The window's rectangle on the screen, border included; 0 when the window can't be read. */
 int x_window_rect(unsigned long w, RECT *r);
-/* 1 if the window exists; then *pid is its _NET_WM_PID or 0. */
+/* 1 if the window exists; then *pid is the id of the process that created it (X-Resource) or 0. */
 int x_window_pid(unsigned long w, DWORD *pid);
 /* 1 when the display could be opened. */
 int x_available(void);
+
+#ifdef X_PROTOCOL /* for the files that include Xlib.h first */
+/* A new connection whose X errors are caught: between x_guard_begin and x_guard_end, which gives
+ * 1 when none happened. At most two are open; NULL without a display. */
+Display *x_open_display(void);
+void x_guard_begin(Display *d);
+int x_guard_end(Display *d);
+/* The ancestor of w that is a child of the root, the top-level window that holds the focus, and
+ * the id of the process that created w; 0 when there is none or it can't be read. */
+Window x_toplevel_of(Display *d, Window w);
+Window x_focus_of(Display *d);
+DWORD x_client_pid(Display *d, Window w);
+#endif
 
 #endif

@@ -1,53 +1,82 @@
 /* Stand-in helper for the window queries of user32.dll and dwmapi.dll (shared, not exported):
- * the X11 side. Own connection to $DISPLAY, opened on first use; callers are on the program's
- * UI thread. A Windows HWND is an X window id here. X errors (a window that vanished) are caught
- * around each query and reported as failure, without disturbing the error handler Mono's
- * WinForms installed for its own connection. */
+ * the X11 side. The queries use a connection of their own to $DISPLAY, opened on first use; their
+ * callers are on the program's UI thread. A Windows HWND is an X window id here. X errors on the
+ * stand-ins' connections (a window that vanished) are caught and reported as failure by one
+ * error handler, installed once, that hands every other connection's errors on to the handler
+ * Mono's WinForms installed for its own. */
+#include <pthread.h>
 #include <X11/Xlib.h>
-#include <X11/Xatom.h>
+#include <X11/extensions/XRes.h>
 #include "stub.h"
 
+#define MAX_DISPLAYS 2
+
 static Display *dpy;
+static Display *own[MAX_DISPLAYS];
+static volatile int own_error[MAX_DISPLAYS];
 static XErrorHandler previous_handler;
-static int x_error;
+static int handler_installed;
+static pthread_mutex_t open_lock = PTHREAD_MUTEX_INITIALIZER;
 
 static int on_x_error(Display *d, XErrorEvent *e)
 {
-    if (d == dpy) {
-        x_error = 1;
-        return 0;
+    for (int i = 0; i < MAX_DISPLAYS; i++) {
+        if (own[i] && d == own[i]) {
+            own_error[i] = 1;
+            return 0;
+        }
     }
     return previous_handler ? previous_handler(d, e) : 0;
+}
+
+Display *x_open_display(void)
+{
+    pthread_mutex_lock(&open_lock);
+    Display *d = NULL;
+    for (int i = 0; i < MAX_DISPLAYS && !d; i++) {
+        if (!own[i] && (d = XOpenDisplay(NULL))) {
+            if (!handler_installed++)
+                previous_handler = XSetErrorHandler(on_x_error);
+            own[i] = d;
+        }
+    }
+    pthread_mutex_unlock(&open_lock);
+    return d;
+}
+
+static volatile int *error_flag(Display *d)
+{
+    for (int i = 0; i < MAX_DISPLAYS; i++)
+        if (own[i] == d)
+            return &own_error[i];
+    return &own_error[0];
+}
+
+void x_guard_begin(Display *d)
+{
+    *error_flag(d) = 0;
+}
+
+int x_guard_end(Display *d)
+{
+    XSync(d, False);
+    return !*error_flag(d);
 }
 
 int x_available(void)
 {
     if (!dpy)
-        dpy = XOpenDisplay(NULL);
+        dpy = x_open_display();
     return dpy != NULL;
 }
 
-static void guard_begin(void)
-{
-    x_error = 0;
-    previous_handler = XSetErrorHandler(on_x_error);
-}
-
-/* 1 when no X error happened since guard_begin. */
-static int guard_end(void)
-{
-    XSync(dpy, False);
-    XSetErrorHandler(previous_handler);
-    return !x_error;
-}
-
 /* Climbs to the ancestor whose parent is the root; 0 for the root itself or on error. */
-static Window toplevel_of(Window w)
+Window x_toplevel_of(Display *d, Window w)
 {
     while (w) {
         Window root, parent, *children = NULL;
         unsigned int count;
-        if (!XQueryTree(dpy, w, &root, &parent, &children, &count))
+        if (!XQueryTree(d, w, &root, &parent, &children, &count))
             return 0;
         if (children)
             XFree(children);
@@ -60,18 +89,19 @@ static Window toplevel_of(Window w)
     return 0;
 }
 
-unsigned long x_focus_toplevel(void)
+Window x_focus_of(Display *d)
 {
-    if (!x_available())
-        return 0;
     Window focus;
     int revert;
-    guard_begin();
-    XGetInputFocus(dpy, &focus, &revert);
-    Window top = (focus == None || focus == PointerRoot) ? 0 : toplevel_of(focus);
-    if (!guard_end())
-        return 0;
-    return top;
+    x_guard_begin(d);
+    XGetInputFocus(d, &focus, &revert);
+    Window top = (focus == None || focus == PointerRoot) ? 0 : x_toplevel_of(d, focus);
+    return x_guard_end(d) ? top : 0;
+}
+
+unsigned long x_focus_toplevel(void)
+{
+    return x_available() ? x_focus_of(dpy) : 0;
 }
 
 int x_window_rect(unsigned long w, RECT *r)
@@ -81,10 +111,10 @@ int x_window_rect(unsigned long w, RECT *r)
     XWindowAttributes a;
     Window child;
     int x = 0, y = 0;
-    guard_begin();
+    x_guard_begin(dpy);
     int ok = XGetWindowAttributes(dpy, w, &a) &&
              XTranslateCoordinates(dpy, w, a.root, 0, 0, &x, &y, &child);
-    if (!guard_end() || !ok)
+    if (!x_guard_end(dpy) || !ok)
         return 0;
     r->Left = x - a.border_width;
     r->Top = y - a.border_width;
@@ -93,25 +123,36 @@ int x_window_rect(unsigned long w, RECT *r)
     return 1;
 }
 
+DWORD x_client_pid(Display *d, Window w)
+{
+    XResClientIdSpec spec = { .client = w, .mask = XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
+    long count = 0;
+    DWORD pid = 0;
+    x_guard_begin(d);
+    Status ok = XResQueryClientIds(d, 1, &spec, &count, &ids);
+    if (x_guard_end(d) && ok == Success) {
+        for (long i = 0; i < count; i++) {
+            pid_t p = XResGetClientPid(&ids[i]);
+            if (p > 0)
+                pid = (DWORD)p;
+        }
+    }
+    if (ids)
+        XResClientIdsDestroy(count, ids);
+    return pid;
+}
+
 int x_window_pid(unsigned long w, DWORD *pid)
 {
     *pid = 0;
     if (!w || !x_available())
         return 0;
     XWindowAttributes a;
-    Atom type;
-    int format;
-    unsigned long count, after;
-    unsigned char *data = NULL;
-    guard_begin();
-    int ok = XGetWindowAttributes(dpy, w, &a) &&
-             XGetWindowProperty(dpy, w, XInternAtom(dpy, "_NET_WM_PID", False), 0, 1, False,
-                                XA_CARDINAL, &type, &format, &count, &after, &data) == Success;
-    if (!guard_end())
-        ok = 0;
-    if (ok && data && type == XA_CARDINAL && format == 32 && count == 1)
-        *pid = (DWORD) * (unsigned long *)data; /* format 32 items come back as longs */
-    if (data)
-        XFree(data);
-    return ok;
+    x_guard_begin(dpy);
+    int ok = XGetWindowAttributes(dpy, w, &a);
+    if (!x_guard_end(dpy) || !ok)
+        return 0;
+    *pid = x_client_pid(dpy, w);
+    return 1;
 }
