@@ -55,7 +55,7 @@ static struct {
 } hooks[MAX_ENTRIES];
 static uintptr_t last_hook;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER; /* guards hotkeys and hooks */
-static Display *watch_dpy; /* the watcher thread's connection, set once it runs */
+static Display *watch_dpy; /* the watcher thread's connection, set when it starts */
 static int wake[2];        /* a byte in this pipe tells the watcher that the hot keys changed */
 
 /* The watcher's own record of the top-level windows, to tell a move or resize from a restack. */
@@ -140,8 +140,8 @@ EXPORT HANDLE SetWinEventHook(DWORD event_min, DWORD event_max, HMODULE module, 
     (void)module;
     HANDLE handle = NULL;
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_ENTRIES && !handle; i++) {
-        if (!hooks[i].handle && start_watcher()) {
+    for (int i = 0; i < MAX_ENTRIES && !handle && start_watcher(); i++) {
+        if (!hooks[i].handle) {
             hooks[i].handle = ++last_hook;
             hooks[i].event_min = event_min;
             hooks[i].event_max = event_max;

@@ -33,12 +33,13 @@ Display *x_open_display(void)
 {
     pthread_mutex_lock(&open_lock);
     Display *d = NULL;
-    for (int i = 0; i < MAX_DISPLAYS && !d; i++) {
-        if (!own[i] && (d = XOpenDisplay(NULL))) {
-            if (!handler_installed++)
-                previous_handler = XSetErrorHandler(on_x_error);
-            own[i] = d;
-        }
+    int i = 0;
+    while (i < MAX_DISPLAYS && own[i])
+        i++;
+    if (i < MAX_DISPLAYS && (d = XOpenDisplay(NULL))) {
+        if (!handler_installed++)
+            previous_handler = XSetErrorHandler(on_x_error);
+        own[i] = d;
     }
     pthread_mutex_unlock(&open_lock);
     return d;
