@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using obrotro.cqiui;
 using Obrotro.Health.api;
@@ -16,6 +17,12 @@ namespace Obrotro.NetHealth.Tests
         private static bool NotificationShown()
         {
             return Application.OpenForms.OfType<Form>().Any(form => form.Visible);
+        }
+
+        private static void Click(Form form, int x, int y)
+        {
+            typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
         }
 
         [Fact]
@@ -62,6 +69,18 @@ namespace Obrotro.NetHealth.Tests
                     Assert.Equal(new Size(152, 275), panel.ClientSize);
                     panel.DrawToBitmap(picture, new Rectangle(Point.Empty, panel.Size));
                     Assert.Equal("EDT", notifier.CqiData.ProtocolValue);
+
+                    // A click on the second snooze row snoozes for 4 hours; a click beside the rows
+                    // leaves that snooze as it is.
+                    notifier.IsNotificationToggleOn = true;
+                    notifier.selectItem = 0;
+                    int snoozeCount = CQINotifierData.Instance.SnoozeCount;
+                    Click(panel, 30, 100);
+                    DateTime? snoozedUntil = notifier.iSnoozeTime;
+                    Assert.InRange(snoozedUntil.Value, DateTime.Now.AddMinutes(239), DateTime.Now.AddMinutes(240));
+                    Click(panel, 30, 200);
+                    Assert.Equal(snoozedUntil, notifier.iSnoozeTime);
+                    Assert.Equal(snoozeCount + 1, CQINotifierData.Instance.SnoozeCount);
                 }
                 notifier.Hide();
             }

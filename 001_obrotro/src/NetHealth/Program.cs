@@ -132,8 +132,9 @@ namespace Obrotro.NetHealth
                             MemorySectionWalker.Instance.start();
                         };
                         // The walker is started on a separate thread because its constructor can
-                        // retry for minutes; Application.Run shows the form meanwhile.
-                        new Thread(tDelegateSMW).Start();
+                        // retry for minutes; Application.Run shows the form meanwhile. It is a
+                        // background thread, so closing the form ends the process.
+                        new Thread(tDelegateSMW) { IsBackground = true }.Start();
                         Application.Run(cqiForm);
                     }
                     else

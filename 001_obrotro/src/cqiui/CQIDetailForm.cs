@@ -386,10 +386,13 @@ namespace obrotro.cqiui
                 {
                     Parent.selectItem = Parent.selectItem == 3 ? 0 : 3;
                 }
+                else
+                {
+                    return;
+                }
 
-                // This runs on every left click while the toggle is on, including clicks outside
-                // any row. Such a click restarts the current snooze from now and increments
-                // SnoozeCount again. The durations are 30, 240 and 480 minutes.
+                // Only a click on a row starts or clears a snooze. The durations are 30, 240 and
+                // 480 minutes.
                 switch (Parent.selectItem)
                 {
                     case 0:
@@ -432,6 +435,8 @@ namespace obrotro.cqiui
             if (disposing)
             {
                 DisposeGDIObjects();
+                SectionTitleFont.Dispose();
+                ContentFont.Dispose();
             }
 
             base.Dispose(disposing);

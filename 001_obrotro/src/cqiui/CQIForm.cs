@@ -83,7 +83,10 @@ namespace obrotro.cqiui
                     }
 
                     NativeAPI.RECT notificationCoordinates;
-                    NativeAPI.DetermineNotificationCoordinates(foregroudWnd, out notificationCoordinates);
+                    if (!NativeAPI.DetermineNotificationCoordinates(foregroudWnd, out notificationCoordinates))
+                    {
+                        return;
+                    }
 
                     // Attach to foreground window if not already attached 
                     if (NativeAPI.IsWindowsAttached())
@@ -270,9 +273,12 @@ namespace obrotro.cqiui
         protected override void Dispose(bool disposing)
         {
             // The hotkey is unregistered only when components exist, which is always true once
-            // InitializeComponent has run.
+            // InitializeComponent has run. The walker's notifications and the window event hooks
+            // stop with the form.
             if (disposing && (components != null))
             {
+                MemorySectionWalker.NotificationEvent -= Popup;
+                NativeAPI.NotificationCleanup();
                 UnRegisterHotkey();
                 components.Dispose();
             }
