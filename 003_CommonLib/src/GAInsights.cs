@@ -408,6 +408,10 @@ namespace CommonLib
                     sb.Append(item.Key);
                     sb.Append("=");
                     sb.Append(item.Value);
+                    sb2.Append("&");
+                    sb2.Append(item.Key);
+                    sb2.Append("=");
+                    sb2.Append(item.Value);
                 }
                 // if cd prefix is 'extcd', they are dimensions used in GA1 only. We build fake data for them for GA2.
                 else if (item.Key.StartsWith("extcd"))

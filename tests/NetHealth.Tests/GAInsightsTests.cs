@@ -64,7 +64,7 @@ namespace Obrotro.NetHealth.Tests
 
             Assert.Equal(2, ga.Posts.Count);
             Assert.Equal("v=1&tid=UA-1&cid=client&an=CQI&av=7.15&cd20=client&t=event&ec=CQI&ea=Service&el=Collect&cd5=220&cm1=3", ga.Posts[0].Value);
-            Assert.Equal("v=1&tid=UA-2&cid=client&an=CQI&av=7.15&ci=device&cd20=client&t=event&ec=CQI&ea=Service&el=Collect&cd9=24", ga.Posts[1].Value);
+            Assert.Equal("v=1&tid=UA-2&cid=client&an=CQI&av=7.15&ci=device&cd20=client&t=event&ec=CQI&ea=Service&el=Collect&cd5=220&cd9=24&cm1=3", ga.Posts[1].Value);
             Assert.Throws<ArgumentException>(() => ga.PushEvent(Event(ga)));
         }
 
