@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Obrotro.Health.Utilities;
 using Xunit;
 
@@ -35,20 +38,42 @@ namespace Obrotro.NetHealth.Tests
             string logFile = Path.Combine(folder, "NetHealth.log");
             string configFile = Path.Combine(folder, "NetHealth.exe.config");
             File.WriteAllText(configFile, "<configuration><appSettings><add key=\"LogFileName\" value=\"" + logFile +
-                "\"/><add key=\"LogToJson\" value=\"1\"/></appSettings></configuration>");
+                "\"/><add key=\"LogToJson\" value=\"1\"/><add key=\"LogToJsonLevel\" value=\"9\"/></appSettings></configuration>");
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(
                 new ExeConfigurationFileMap { ExeConfigFilename = configFile }, ConfigurationUserLevel.None);
             var sink = new RecordingSink();
             var log = new LogInstance("CQI", config) { FixedLogSink = sink };
 
             log.TraceMsg("Session {0} is {1}", 0, "Weak");
+            log.TraceMsg("Client \"{0}\"", @"PC\1");
             log.TraceEntryExit(9, "Entering {0}", "DoTask");
 
             string text = ReadShared(logFile);
             Assert.Contains("CQI: Session 0 is Weak", text);
             Assert.DoesNotContain("Entering", text);
-            Assert.Contains("\"source\":\"CQI\",\"msg\":\"Session 0 is Weak\"", ReadShared(Path.Combine(folder, "NetHealth.json")));
-            Assert.Equal(new[] { "Session 0 is Weak", "Entering DoTask" }, sink.Messages);
+            string json = ReadShared(Path.Combine(folder, "NetHealth.json"));
+            Assert.Contains("\"source\":\"CQI\",\"msg\":\"Session 0 is Weak\"", json);
+            // Every entry is a JSON object, and the JSON sink takes its level from the given configuration.
+            Assert.Equal(new[] { "Session 0 is Weak", "Client \"PC\\1\"", "Entering DoTask" },
+                json.Split('\n').Where(line => line.StartsWith("{")).Select(line => (string)JObject.Parse(line)["msg"]));
+            Assert.Equal(new[] { "Session 0 is Weak", "Client \"PC\\1\"", "Entering DoTask" }, sink.Messages);
+        }
+
+        [Fact]
+        public void AnExceptionWithoutASourceIsLoggedUnderTheModuleName()
+        {
+            var sink = new RecordingSink();
+            Logger.Init("NetHealth.Tests");
+            Logger.FixedLogSink = sink;
+            try
+            {
+                Logger.TraceException(null, "Read failed", new InvalidOperationException("denied"));
+            }
+            finally
+            {
+                Logger.FixedLogSink = null;
+            }
+            Assert.Contains(sink.Messages, message => message.StartsWith("Read failed\r\ndenied\r\nEXCEPTION: System.InvalidOperationException"));
         }
     }
 }

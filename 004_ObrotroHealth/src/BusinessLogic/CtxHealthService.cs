@@ -374,7 +374,7 @@ namespace Obrotro.Health.BusinessLogic
 
 
             mCeipDataProvider = new CEIPDataProvider(mDataProviderManager);
-            // mGA can be null here if creating it threw above.
+            // mGA can be null here if creating it threw above; then nothing is uploaded.
             upLoadToGAInsights(SessionStage.StartSession);
             Logger.TraceExit("InitializeDataProviders");
         }
@@ -455,6 +455,11 @@ namespace Obrotro.Health.BusinessLogic
                 Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "HRBS is fully disabled by registry FullyDisableHRBS");
                 return;
             }
+            // Nothing is sent when GAInsights could not be created.
+            if (mGA == null)
+            {
+                return;
+            }
             IDictionary<string, string> kv = null;
             switch (ss)
             {
@@ -490,10 +495,14 @@ namespace Obrotro.Health.BusinessLogic
 
         private void saveDataToCSV(List<CEIPDataStruct> dataList)
         {
-            CsvUtil csvutil = new CsvUtil();
-            csvutil.WriteDataList(dataList);
-            dataList.Clear();
-            dataCollectionTimes = 0;
+            // The collection thread and the session switch and ending handlers share the list.
+            lock (dataList)
+            {
+                CsvUtil csvutil = new CsvUtil();
+                csvutil.WriteDataList(dataList);
+                dataList.Clear();
+                dataCollectionTimes = 0;
+            }
         }
         protected void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
         {          
@@ -756,47 +765,50 @@ namespace Obrotro.Health.BusinessLogic
                 //To reduce CPU and disk usage, a sample with an unchanged state is only stored
                 //1.after excellentFlag passes its threshold while the state stays excellent.
                 //2.after nonExcellentFlag passes its threshold while the state stays non-excellent.
-                if (dataList.Count > 0)
+                lock (dataList)
                 {
-                    var lastEle = dataList[dataList.Count - 1];
-                    if (ceipData.state == ConnectionStrength.Excellent)
+                    if (dataList.Count > 0)
                     {
-                        // The post-increment compares the old value, so an unchanged Excellent
-                        // state is stored again only after 302 samples (counter values 0 through
-                        // 301). The counter resets only when a sample is stored.
-                        if (lastEle.state != ceipData.state || excellentFlag++ > 300)
+                        var lastEle = dataList[dataList.Count - 1];
+                        if (ceipData.state == ConnectionStrength.Excellent)
                         {
-                            dataList.Add(ceipData);
-                            upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
-                            dataCollectionTimes++;
-                            excellentFlag = 0;
+                            // The post-increment compares the old value, so an unchanged Excellent
+                            // state is stored again only after 302 samples (counter values 0 through
+                            // 301). The counter resets only when a sample is stored.
+                            if (lastEle.state != ceipData.state || excellentFlag++ > 300)
+                            {
+                                dataList.Add(ceipData);
+                                upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
+                                dataCollectionTimes++;
+                                excellentFlag = 0;
+                            }
+                        }
+                        else
+                        {
+                            // The non-excellent threshold is lower than the excellent one: an
+                            // unchanged state is stored again after 122 samples. Any state change is
+                            // stored at once and resets this counter.
+                            if (lastEle.state != ceipData.state || nonExcellentFlag++ > 120)
+                            {
+                                dataList.Add(ceipData);
+                                upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
+                                dataCollectionTimes++;
+                                nonExcellentFlag = 0;
+                            }
                         }
                     }
                     else
                     {
-                        // The non-excellent threshold is lower than the excellent one: an
-                        // unchanged state is stored again after 122 samples. Any state change is
-                        // stored at once and resets this counter.
-                        if (lastEle.state != ceipData.state || nonExcellentFlag++ > 120)
-                        {
-                            dataList.Add(ceipData);
-                            upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
-                            dataCollectionTimes++;
-                            nonExcellentFlag = 0;
-                        }
+                        dataList.Add(ceipData);
+                        dataCollectionTimes++;
                     }
-                }
-                else
-                {
-                    dataList.Add(ceipData);
-                    dataCollectionTimes++;
-                }
-                // Every five stored samples are flushed to CSV; saveDataToCSV clears the list and
-                // resets dataCollectionTimes, so the next sample takes the empty-list branch
-                // above.
-                if (dataCollectionTimes >= 5)
-                {
-                    saveDataToCSV(dataList);
+                    // Every five stored samples are flushed to CSV; saveDataToCSV clears the list and
+                    // resets dataCollectionTimes, so the next sample takes the empty-list branch
+                    // above.
+                    if (dataCollectionTimes >= 5)
+                    {
+                        saveDataToCSV(dataList);
+                    }
                 }
             }
             switch (strength)
@@ -1028,8 +1040,9 @@ namespace Obrotro.Health.BusinessLogic
 
             if (mSessionSwitchTasks != null)
             {
-                // Disposing the queue makes the pending Take on the consumer thread throw, which
+                // Completing the queue makes the pending Take on the consumer thread throw, which
                 // ends that thread.
+                mSessionSwitchTasks.CompleteAdding();
                 mSessionSwitchTasks.Dispose();
                 mSessionSwitchTasks = null;
             }

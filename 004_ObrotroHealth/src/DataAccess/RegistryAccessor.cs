@@ -207,12 +207,14 @@ namespace Obrotro.Health.DataAccess
                     // CreateSubKey opens the subkey for writing and creates any missing levels.
                     // The method returns false for a null root key or on any exception, such as
                     // access denied or a value that does not fit kind; the exception is logged.
-                    RegistryKey hklKey = rk.CreateSubKey(subKeyName);
-                    if (hklKey != null)
+                    using (RegistryKey hklKey = rk.CreateSubKey(subKeyName))
                     {
-                        hklKey.SetValue(valueName, value, kind);
-                        hklKey.Close();
-                        retVal = true;
+                        if (hklKey != null)
+                        {
+                            hklKey.SetValue(valueName, value, kind);
+                            hklKey.Close();
+                            retVal = true;
+                        }
                     }
                 }
                 catch (Exception ex)

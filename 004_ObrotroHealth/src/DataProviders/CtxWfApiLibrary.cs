@@ -54,8 +54,8 @@ namespace Obrotro.Health.DataProviders
         /// </summary>
         public CtxWfApiLibrary()
         {           
-            // CtxWfApiLibrary loads a different dll based on the architecture of the system
-            string wfapidll = Environment.Is64BitOperatingSystem ? "wfapi64.dll" : "wfapi.dll";
+            // CtxWfApiLibrary loads a different dll based on the bitness of the process
+            string wfapidll = Environment.Is64BitProcess ? "wfapi64.dll" : "wfapi.dll";
             // Prefer the copy installed under the broker agent's ICAService folder.
             string firstSearchPath = Path.Combine(CommonUtils.GetBrokerAgentInstallPath(), "ICAService", wfapidll);
             // Falls back to the bare file name, so the Windows DLL search order decides which copy

@@ -21,6 +21,7 @@ namespace Obrotro.Health.Utilities
     using System.Linq;
     using System.Text;
     using System.Threading;
+    using System.Web;
     using Obrotro.Health.api.Win32API;
 
     using NLog;
@@ -54,22 +55,25 @@ namespace Obrotro.Health.Utilities
         private static EventLogEventSource mLog = new EventLogEventSource();
         public static EventLogEventSource Log { get { return mLog; } }
 
+        [Event(1)]
         public void TraceError(string module, string msg)
         {
-            // Only the methods carrying an Event attribute declare their channel and level; the
-            // others rely on default attribute-less manifest generation by method order, so
-            // reordering methods can shift their IDs.
+            // Every event method names its ID in an Event attribute, the same ID it passes to
+            // WriteEvent; only the debug events also declare their channel and level.
             WriteEvent(1, module, msg);
         }
 
+        [Event(2)]
         public void Info(string module, string msg) { WriteEvent(2, module, msg); }
 
         /// <summary>
         /// The ID here is 64, not a small sequential value; it pairs with 1064 in the admin set, so
         /// keep both aligned if renumbered.
         /// </summary>
+        [Event(64)]
         public void TraceWarning(string module, string msg) { WriteEvent(64, module, msg); }
 
+        [Event(128)]
         public void TraceFailure(string module, string msg) { WriteEvent(128, module, msg); }
 
         #region debug events, custom events
@@ -108,6 +112,7 @@ namespace Obrotro.Health.Utilities
 
         /** Critical Admin events **/
 
+        [Event(1001)]
         public void TraceCriticalError(string module, string msg)
         {
             // Admin events use the plain event ID plus 1000 (1, 2, 5, 6, 7, 10, 64, 128 become
@@ -115,17 +120,24 @@ namespace Obrotro.Health.Utilities
             WriteEvent(1001, module, msg);
         }
 
+        [Event(1002)]
         public void TraceCriticalMsg(string module, string msg) { WriteEvent(1002, module, msg); }
+        [Event(1005)]
         public void TraceCriticalStrongConnection(string module, string msg) { WriteEvent(1005, module, msg); }
 
+        [Event(1006)]
         public void TraceCriticalWeakConnection(string module, string msg) { WriteEvent(1006, module, msg); }
 
+        [Event(1007)]
         public void TraceCriticalPoorConnection(string module, string msg) { WriteEvent(1007, module, msg); }
 
+        [Event(1064)]
         public void TraceCriticalWarning(string module, string msg) { WriteEvent(1064, module, msg); }
 
+        [Event(1128)]
         public void TraceCriticalFailure(string module, string msg) { WriteEvent(1128, module, msg); }
 
+        [Event(1010)]
         public void TraceCriticalBusy(string module, string msg) { WriteEvent(1010, module, msg); }
 
 
@@ -429,9 +441,8 @@ namespace Obrotro.Health.Utilities
 
             public override void Trace(string moduleName, Category category, int level, string message)
             {
-                // Locking on this instance does not serialize two sinks that share the same writer
-                // through knownLogFiles.
-                lock (this)
+                // Locking on the writer serializes every sink that shares it through knownLogFiles.
+                lock (theFile ?? (object)this)
                 {
                     if (theFile != null)
                     {
@@ -461,19 +472,19 @@ namespace Obrotro.Health.Utilities
 
             public override void Trace(string moduleName, Category category, int level, string message)
             {
-                lock (this)
+                lock (theFile ?? (object)this)
                 {
                     if (theFile != null)
                     {
                         // Doubled braces produce literal JSON braces in the format string; module
-                        // name and message are inserted as-is.
+                        // name and message are inserted as JSON string content.
                         theFile.WriteLine(@"{{""date"":""{0}"",""pid"":""{1}"",""mtid"":""{2}"",""tid"":""{3}"",""source"":""{4}"",""msg"":""{5}""}}",                            
                             DateTime.Now.ToString("MM/dd/yy HH:mm:ss.fff", CultureInfo.InvariantCulture),
                             ProcessId, 
                             Thread.CurrentThread.ManagedThreadId, 
                             Kernel32API.GetCurrentWin32ThreadId(),
-                            moduleName, 
-                            message);
+                            HttpUtility.JavaScriptStringEncode(moduleName),
+                            HttpUtility.JavaScriptStringEncode(message));
                         theFile.Flush();
                     }
                 }
@@ -601,8 +612,7 @@ namespace Obrotro.Health.Utilities
         /// <param name="appConfig">The application config.</param>
         public LogInstance(string baseModuleName, Configuration appConfig)
         {
-            // Only the switches are read through appConfig; per-sink levels still come from the
-            // application's own config in GetLogLevelFromConfig.
+            // The switches and the per-sink levels are all read through appConfig.
             if (appConfig == null)
             {
                 throw new ArgumentNullException("appConfig");
@@ -630,11 +640,11 @@ namespace Obrotro.Health.Utilities
         /// Looks up the key prefix plus "Level", e.g. "LogToFileLevel"; a missing or non-numeric
         /// value gives the default of 5.
         /// </summary>
-        private static int GetLogLevelFromConfig(string configPrefix)
+        private static int GetLogLevelFromConfig(Func<string, string> appSettings, string configPrefix)
         {
             var logLevel = 5;
             int loggingLevelFromConfig;
-            if (Int32.TryParse(ConfigurationManager.AppSettings[configPrefix + "Level"], NumberStyles.Integer, CultureInfo.CurrentCulture, out loggingLevelFromConfig))
+            if (Int32.TryParse(appSettings(configPrefix + "Level"), NumberStyles.Integer, CultureInfo.CurrentCulture, out loggingLevelFromConfig))
             {
                 logLevel = loggingLevelFromConfig;
             }
@@ -661,15 +671,15 @@ namespace Obrotro.Health.Utilities
                     // Only the exact string "1" enables a sink; "true" or " 1" do not.
                     if ("1" == appSettings("LogToConsole"))
                     {
-                        traceSinks.Add(new ConsoleLogSink(GetLogLevelFromConfig("LogToConsole")));
+                        traceSinks.Add(new ConsoleLogSink(GetLogLevelFromConfig(appSettings, "LogToConsole")));
                     }
                     if ("1" == appSettings("LogToDebug"))
                     {
-                        traceSinks.Add(new DebugLogSink(GetLogLevelFromConfig("LogToDebug")));
+                        traceSinks.Add(new DebugLogSink(GetLogLevelFromConfig(appSettings, "LogToDebug")));
                     }
                     if ("1" == appSettings("LogToEvent"))
                     {
-                        traceSinks.Add(new WindowsEventLogSink(GetLogLevelFromConfig("LogToEvent")));
+                        traceSinks.Add(new WindowsEventLogSink(GetLogLevelFromConfig(appSettings, "LogToEvent")));
                         // The admin channel sink is always added at level 0, so only level 0
                         // messages reach it whatever LogToEventLevel says.
                         traceSinks.Add(new EventLogAdminChannelSink(0));
@@ -694,7 +704,7 @@ namespace Obrotro.Health.Utilities
 
                         // The file sink needs only LogFileName to be set; there is no separate
                         // on/off switch for it.
-                        traceSinks.Add(new NLogLogSink(GetLogLevelFromConfig("LogToFile"), logFile, overwriteLog));
+                        traceSinks.Add(new NLogLogSink(GetLogLevelFromConfig(appSettings, "LogToFile"), logFile, overwriteLog));
 
                         if ("1" == appSettings("LogToJson"))
                         {
@@ -702,7 +712,7 @@ namespace Obrotro.Health.Utilities
                             string jsonFile = System.IO.Path.Combine(Path.GetDirectoryName(logFile),
                                                                      Path.GetFileNameWithoutExtension(logFile) +
                                                                      ".json");
-                            traceSinks.Add(new JsonLogSink(GetLogLevelFromConfig("LogToJson"), jsonFile, overwriteLog));
+                            traceSinks.Add(new JsonLogSink(GetLogLevelFromConfig(appSettings, "LogToJson"), jsonFile, overwriteLog));
                         }
                     }
                     mIncludeLocationInfo = appSettings("LogLocation") == "1";

@@ -490,8 +490,8 @@ namespace Obrotro.Health.Utilities
                 sb.Append(ex.StackTrace);
             }
             // source goes through ToString, so callers may pass either an object or a method-name
-            // string.
-            logInstance.Trace(source.ToString(), Category.Failure, logLevel, sb.ToString());
+            // string; a null source gives the base module name.
+            logInstance.Trace(source?.ToString(), Category.Failure, logLevel, sb.ToString());
 
             // Each inner exception gets its own Failure entry, written after the outer one and
             // without the description. The recursion walks the whole chain, one entry per level.

@@ -33,6 +33,9 @@ namespace Obrotro.Health.Utilities
         /// <returns>Http response string or null</returns>
         private static string sendAndReceive(string address, string request, int timeout)
         {
+            // The protocol is set before the request stream opens the connection.
+            SetSecurityProtocol();
+
             HttpWebRequest webRequest = WebRequest.Create(new Uri(address)) as HttpWebRequest;
             // With a null or empty request the call is a plain GET, without the Authorization
             // header and with the default timeout. Only a non-empty body sets POST, the JSON
@@ -55,8 +58,6 @@ namespace Obrotro.Health.Utilities
                     requestStream.Write(requestArray, 0, requestArray.Length);
                 }
             }
-
-            SetSecurityProtocol();
 
             // A non-success status code makes GetResponse throw WebException instead of returning
             // a body.

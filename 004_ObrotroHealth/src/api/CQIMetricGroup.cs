@@ -104,6 +104,12 @@ namespace Obrotro.Health.api
                     cm.CPUTime = 0f;
                     cm.StationName = sn;
                 }
+                // A station reused by a new session leaves no entry under its old session ID.
+                CQIMetrics previous;
+                if (sessionDict.TryGetValue(cm.SessionID.ToString(), out previous) && previous == cm)
+                {
+                    sessionDict.Remove(cm.SessionID.ToString());
+                }
                 cm.SessionID = WMIAccessor.GetPropertyData<uint>(mo, "SessionID", null);
                 // Removing first lets a duplicate session ID replace the earlier entry instead of
                 // making Add throw.

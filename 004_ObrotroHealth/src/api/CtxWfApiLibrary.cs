@@ -25,8 +25,8 @@ namespace Obrotro.Health.api
 
 		public CtxWfApiLibrary()
 		{
-			// The DLL is chosen by the bitness of the operating system, not of the process.
-			string dllName = Environment.Is64BitOperatingSystem ? "wfapi64.dll" : "wfapi.dll";
+			// The DLL is chosen by the bitness of the process, which must match the DLL's.
+			string dllName = Environment.Is64BitProcess ? "wfapi64.dll" : "wfapi.dll";
 			string fullPath = System.IO.Path.Combine(CommonUtils.GetBrokerAgentInstallPath(), "ICAService", dllName);
 			// With only a bare name, LoadLibrary falls back to the standard DLL search order.
 			if (!System.IO.File.Exists(fullPath))

@@ -45,7 +45,11 @@ namespace Obrotro.Health.api
                 throw new ArgumentNullException(string.Format("category name"));
             }
 
-            PerformanceCounterCategory.Exists(mCategoryName);
+            // A category that is not installed has no instances.
+            if (!PerformanceCounterCategory.Exists(mCategoryName))
+            {
+                return;
+            }
             if (mPerfCategory == null)
             {
                 mPerfCategory = new PerformanceCounterCategory(mCategoryName);

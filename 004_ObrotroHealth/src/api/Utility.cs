@@ -321,16 +321,18 @@ namespace Obrotro.Health.api
             {
                 SessionID = getCurrentSessionId();
 
-                RegistryKey sessionKey = getSessionRegistryKey(SessionID);
-                // The cast unboxes, so the stored registry value must have exactly the enum's
-                // underlying type, otherwise it throws.
-                mPlatformId = (PlatformEnum)sessionKey.GetValue("ClientProductId");
-                ClientName = (string)sessionKey.GetValue("ClientName");
-                ClientAddress = (string)sessionKey.GetValue("ClientAddress");
-                ClientVersion = ConvertVersionString((string)sessionKey.GetValue("ClientVersion"));
-                Platform = mPlatformId.GetDescription();
-                AppNames = ((string[])sessionKey.GetValue("AppName"))?.ToList();
-                PublishedName = (string)sessionKey.GetValue("PublishedName");
+                using (RegistryKey sessionKey = getSessionRegistryKey(SessionID))
+                {
+                    // The cast unboxes, so the stored registry value must have exactly the enum's
+                    // underlying type, otherwise it throws.
+                    mPlatformId = (PlatformEnum)sessionKey.GetValue("ClientProductId");
+                    ClientName = (string)sessionKey.GetValue("ClientName");
+                    ClientAddress = (string)sessionKey.GetValue("ClientAddress");
+                    ClientVersion = ConvertVersionString((string)sessionKey.GetValue("ClientVersion"));
+                    Platform = mPlatformId.GetDescription();
+                    AppNames = ((string[])sessionKey.GetValue("AppName"))?.ToList();
+                    PublishedName = (string)sessionKey.GetValue("PublishedName");
+                }
                 ProtocolType = GetSessionProtocol(SessionID);
 
                 if (!PolicyConfiguration.Instance.EnableCQI)
