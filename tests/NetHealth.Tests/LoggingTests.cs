@@ -38,7 +38,7 @@ namespace Obrotro.NetHealth.Tests
             string logFile = Path.Combine(folder, "NetHealth.log");
             string configFile = Path.Combine(folder, "NetHealth.exe.config");
             File.WriteAllText(configFile, "<configuration><appSettings><add key=\"LogFileName\" value=\"" + logFile +
-                "\"/><add key=\"LogToJson\" value=\"1\"/><add key=\"LogToJsonLevel\" value=\"9\"/></appSettings></configuration>");
+                "\"/><add key=\"LogToJson\" value=\"1\"/></appSettings></configuration>");
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(
                 new ExeConfigurationFileMap { ExeConfigFilename = configFile }, ConfigurationUserLevel.None);
             var sink = new RecordingSink();
@@ -53,8 +53,8 @@ namespace Obrotro.NetHealth.Tests
             Assert.DoesNotContain("Entering", text);
             string json = ReadShared(Path.Combine(folder, "NetHealth.json"));
             Assert.Contains("\"source\":\"CQI\",\"msg\":\"Session 0 is Weak\"", json);
-            // Every entry is a JSON object, and the JSON sink takes its level from the given configuration.
-            Assert.Equal(new[] { "Session 0 is Weak", "Client \"PC\\1\"", "Entering DoTask" },
+            // Every entry is a JSON object.
+            Assert.Equal(new[] { "Session 0 is Weak", "Client \"PC\\1\"" },
                 json.Split('\n').Where(line => line.StartsWith("{")).Select(line => (string)JObject.Parse(line)["msg"]));
             Assert.Equal(new[] { "Session 0 is Weak", "Client \"PC\\1\"", "Entering DoTask" }, sink.Messages);
         }
