@@ -401,18 +401,6 @@ namespace CommonLib
                     sb.Append("=");
                     sb.Append(item.Value);
                 }
-                // if cd prefix is 'cd' or 'cm', they are dimensions or matrics used for both GA1, 2. It won't have prefix in the param names on sending data to GA2
-                else if (item.Key.StartsWith("cd") || item.Key.StartsWith("cm"))
-                {
-                    sb.Append("&");
-                    sb.Append(item.Key);
-                    sb.Append("=");
-                    sb.Append(item.Value);
-                    sb2.Append("&");
-                    sb2.Append(item.Key);
-                    sb2.Append("=");
-                    sb2.Append(item.Value);
-                }
                 // if cd prefix is 'extcd', they are dimensions used in GA1 only. We build fake data for them for GA2.
                 else if (item.Key.StartsWith("extcd"))
                 {
@@ -421,6 +409,7 @@ namespace CommonLib
                     sb2.Append("=");
                     sb2.Append(item.Value);
                 }
+                // Every other datapoint goes into both payloads. If cd prefix is 'cd' or 'cm', they are dimensions or matrics used for both GA1, 2. It won't have prefix in the param names on sending data to GA2
                 else
                 {
                     sb.Append("&");

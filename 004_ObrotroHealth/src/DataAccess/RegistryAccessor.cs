@@ -212,7 +212,6 @@ namespace Obrotro.Health.DataAccess
                         if (hklKey != null)
                         {
                             hklKey.SetValue(valueName, value, kind);
-                            hklKey.Close();
                             retVal = true;
                         }
                     }
