@@ -58,7 +58,7 @@ namespace Obrotro.NetHealth.Tests
                 CQINotifierData data = CQINotifierData.Instance;
                 string poor = Metrics(SessionState.Poor, 400, 400, false);
 
-                Publish(view, 10, Metrics(SessionState.WEAKST, 250, 200, true), poor);
+                Publish(view, 10, Metrics(SessionState.Weak, 250, 200, true), poor);
                 walker.DoTask();
                 Assert.Equal(new[] { false }, raised);
                 Assert.Equal(SessionState.Weak, data.ICAState);
@@ -72,7 +72,7 @@ namespace Obrotro.NetHealth.Tests
                 Assert.Single(raised);
 
                 // 3 s old: CT_Yesterday is read; a busy state reaches the UI as Busy.
-                Publish(view, 3, poor, Metrics(SessionState.STRONGGFGG, 90, 60, false));
+                Publish(view, 3, poor, Metrics(SessionState.BusyGraphLag, 90, 60, false));
                 walker.DoTask();
                 Assert.Equal(2, raised.Count);
                 Assert.Equal(SessionState.Busy, data.ICAState);
@@ -85,7 +85,7 @@ namespace Obrotro.NetHealth.Tests
                 walker.DoTask();
                 Assert.Equal(2, raised.Count);
 
-                Publish(view, 15, Metrics(SessionState.NODATAST, 0, 0, true), poor);
+                Publish(view, 15, Metrics(SessionState.None, 0, 0, true), poor);
                 walker.DoTask();
                 Assert.Equal(3, raised.Count);
                 Assert.Equal(Message.NoDataTitle, data.NotificationTitle);

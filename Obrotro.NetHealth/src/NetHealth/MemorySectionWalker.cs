@@ -361,77 +361,77 @@ namespace Obrotro.NetHealth
 
             switch (cqimetrics.ICAState)
             {
-                case SessionState.IDLEST:
+                case SessionState.Idle:
                     tCQINotifierData.NotificationTitle = Message.IdleTitle;
                     tCQINotifierData.NotificationMessage = PolicyConfiguration.Instance.IdleNotificationMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Green;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Green;
                     break;
 
-                case SessionState.STRONGST:
+                case SessionState.Excellent:
                     tCQINotifierData.NotificationTitle = Message.StrongConnectionTitle;
                     tCQINotifierData.NotificationMessage = PolicyConfiguration.Instance.StrongConnectionNotificationMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Green;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Green;
                     break;
 
-                case SessionState.STRONGFINEST:
+                case SessionState.Busy:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.GraphicRichSmoothlyMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Green;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Green;
                     break;
 
-                case SessionState.STRONGFTFGFFLCU:
+                case SessionState.BusyCDM:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.FileRedirectionMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
                     break;
 
-                case SessionState.STRONGFFLCU:
+                case SessionState.BusyCPU:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.HighLoadCPUMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
                     break;
 
-                case SessionState.STRONGGFGG:
+                case SessionState.BusyGraphLag:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.GraphicRichMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
                     break;
 
-                case SessionState.STRONGGFNONG:
+                case SessionState.BusyGraphSmooth:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.GraphicRichSmoothlyMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Green;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Green;
                     break;
 
-                case SessionState.STRONGFTFGFNONG:
+                case SessionState.BusyPrinting:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.OnPrintingMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
                     break;
 
-                case SessionState.WEAKST:
+                case SessionState.Weak:
                     tCQINotifierData.NotificationTitle = Message.WeakConnectionTitle;
                     tCQINotifierData.NotificationMessage = PolicyConfiguration.Instance.WeakConnectionNotificationMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
                     break;
 
-                case SessionState.POORST:
+                case SessionState.Poor:
                     tCQINotifierData.NotificationTitle = Message.PoorConnectionTitle;
                     tCQINotifierData.NotificationMessage = PolicyConfiguration.Instance.PoorConnectionNotificationMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Red;
                     tCQINotifierData.TrayResourcename = Common.TrayIcon.Red;
                     break;
 
-                case SessionState.NODATAST:
+                case SessionState.None:
                 default:
                     tCQINotifierData.NotificationTitle = Message.NoDataTitle;
                     tCQINotifierData.NotificationMessage = Message.NoDataMsg;
@@ -441,7 +441,7 @@ namespace Obrotro.NetHealth
             }
 
             //Placeholder metrics are shown when there is no data.
-            if (cqimetrics.ICAState == SessionState.NODATAST)
+            if (cqimetrics.ICAState == SessionState.None)
             {
                 tCQINotifierData.ICARTTValue = "???";
                 tCQINotifierData.LatencyValue = "???";
@@ -456,11 +456,11 @@ namespace Obrotro.NetHealth
 
             //Set the session state of UI. The busy states are shown to the UI as a single state.
             tCQINotifierData.ICAState = cqimetrics.ICAState;
-            // This relies on the enum order: every state from STRONGFINEST through STRONGFTFGFFLCU
-            // is reported to the UI as STRONGFINEST.
-            if (tCQINotifierData.ICAState >= SessionState.STRONGFINEST && tCQINotifierData.ICAState <= SessionState.STRONGFTFGFFLCU)
+            // This relies on the enum order: every state from Busy through BusyCDM
+            // is reported to the UI as Busy.
+            if (tCQINotifierData.ICAState >= SessionState.Busy && tCQINotifierData.ICAState <= SessionState.BusyCDM)
             {
-                tCQINotifierData.ICAState = SessionState.STRONGFINEST;
+                tCQINotifierData.ICAState = SessionState.Busy;
             }
 
             return tCQINotifierData;

@@ -143,10 +143,10 @@ namespace obrotro.cqiui
 
                     switch (mCqiData.ICAState)
                     {
-                        case SessionState.NoData:
+                        case SessionState.None:
                             Tray.Text = Message.NoDataTitle;
                             break;
-                        case SessionState.Strong:
+                        case SessionState.Excellent:
                             Tray.Text = Message.StrongConnectionTitle;
                             break;
                         case SessionState.Busy:
@@ -158,7 +158,7 @@ namespace obrotro.cqiui
                         case SessionState.Poor:
                             Tray.Text = Message.PoorConnectionTitle;
                             break;
-                        case SessionState.InActive:
+                        case SessionState.Idle:
                             Tray.Text = Message.IdleTitle;
                             break;
                     }
