@@ -96,10 +96,8 @@ namespace CommonLib
                 headers["ev"] = eventValue.Trim();
             }
 
-            var ul = System.Globalization.CultureInfo.CurrentUICulture.Name;
-            var geoid = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
-            headers["ul"] = ul;
-            headers["geoid"] = geoid;
+            headers["ul"] = System.Globalization.CultureInfo.CurrentUICulture.Name;
+            headers["geoid"] = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
 
             return headers;
         }

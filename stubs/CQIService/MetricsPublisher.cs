@@ -76,7 +76,7 @@ namespace Obrotro.CQIService
                     mCycle++;
 
                     Publish(sessions);
-                    mCSV.WriteSVC(mCSVDirectory, sessions);
+                    mCSV.WriteCSV(mCSVDirectory, sessions);
                     foreach (CQIMetrics cm in sessions.Values)
                     {
                         GAUtil.upLoadToGAInsights(mGA, cm);

@@ -25,10 +25,10 @@ namespace Obrotro.NetHealth.Tests
         public void EverySessionIsWrittenWhileOneIsNotIdle()
         {
             var csv = new CSVUtil();
-            csv.WriteSVC(Folder, new Dictionary<string, CQIMetrics> { { "1", Idle } });
+            csv.WriteCSV(Folder, new Dictionary<string, CQIMetrics> { { "1", Idle } });
             Assert.Equal(new[] { Header }, File.ReadAllLines(CSVFile));
 
-            csv.WriteSVC(Folder, new Dictionary<string, CQIMetrics> { { "1", Idle }, { "2", Weak } });
+            csv.WriteCSV(Folder, new Dictionary<string, CQIMetrics> { { "1", Idle }, { "2", Weak } });
             string[] lines = File.ReadAllLines(CSVFile);
             Assert.Equal(3, lines.Length);
             string[] weak = lines[2].Split(',');
@@ -41,7 +41,7 @@ namespace Obrotro.NetHealth.Tests
         public void AFileOverFiveMegabytesIsSetAsideAndANewOneStarted()
         {
             File.WriteAllText(CSVFile, new string('x', 5 * 1024 * 1024 + 1));
-            new CSVUtil().WriteSVC(Folder, new Dictionary<string, CQIMetrics> { { "2", Weak } });
+            new CSVUtil().WriteCSV(Folder, new Dictionary<string, CQIMetrics> { { "2", Weak } });
 
             Assert.Single(Directory.GetFiles(Folder, "*.old.csv"));
             Assert.Equal(2, File.ReadAllLines(CSVFile).Length);

@@ -502,8 +502,6 @@ namespace Obrotro.Health.Utilities
             /// </summary>
             public NLogLogSink(int maxLevel, string fileName, bool overwriteLogFile) : base(maxLevel)
             {
-                bool overwriteLog = overwriteLogFile;
-
                 // Step 1. Create configuration object 
                 var config = new NLog.Config.LoggingConfiguration();
 
@@ -514,7 +512,7 @@ namespace Obrotro.Health.Utilities
 
                 // Step 3. Set target properties 
                 fileTarget.FileName = fileName;
-                fileTarget.DeleteOldFileOnStartup = overwriteLog; //remove old file in the beginning of a session
+                fileTarget.DeleteOldFileOnStartup = overwriteLogFile; //remove old file in the beginning of a session
                 // 5242880 bytes is 5 * 1024 * 1024, i.e. 5 MB; above that the file is rolled into
                 // an archive.
                 fileTarget.ArchiveAboveSize = 5242880; // Archive files over 5242880 or 5MB bytes.
@@ -546,10 +544,10 @@ namespace Obrotro.Health.Utilities
                 mLogger = NLog.LogManager.GetCurrentClassLogger();
 
                 //NOTE: Currently can only support 1 log per app (i.e. NLog.Logger and its filename are static)
-                string mLogFilePath = Path.GetFullPath(fileName);                
+                string logFilePath = Path.GetFullPath(fileName);                
                 // Checked after NLog is configured and DeleteOldFileOnStartup may have removed the
                 // file, so this reflects the file state at that point.
-                if (!overwriteLogFile && File.Exists(mLogFilePath))
+                if (!overwriteLogFile && File.Exists(logFilePath))
                 {
                     mLogger.Info("************************************* Start of new log ***********************************");
                 }
@@ -682,7 +680,7 @@ namespace Obrotro.Health.Utilities
                         traceSinks.Add(new WindowsEventLogSink(GetLogLevelFromConfig(appSettings, "LogToEvent")));
                         // The admin channel sink is always added at level 0, so only level 0
                         // messages reach it whatever LogToEventLevel says.
-                        traceSinks.Add(new EventLogAdminChannelSink(0));
+                        traceSinks.Add(new EventLogAdminChannelSink((int)PriorityCategory.CRITICAL));
                     }
                     if ("1" == appSettings("OverwriteLogFile"))
                     {

@@ -23,7 +23,7 @@ namespace Obrotro.Health.api
         public const string ICASession_OutputSessionLineSpeedCounterName = "Output Session Line Speed";
         public const string ICASession_LatencyLastRecordedCounterName = "Latency - Last Recorded";
         public const string ICASession_InputSessionBandwidthCounterName = "Input Session Bandwidth";
-        public const string ICASession_OuputSessionBandwidthCounterName = "Output Session Bandwidth";
+        public const string ICASession_OutputSessionBandwidthCounterName = "Output Session Bandwidth";
         public const string ICASession_OutputThinWireBandwidthCounterName = "Output ThinWire Bandwidth";
         public const string ICASession_OutputAudioBandwidthCounterName = "Output Audio Bandwidth";
         public const string ICASession_OutputPrinterBandwidthCounterName = "Output Printer Bandwidth";

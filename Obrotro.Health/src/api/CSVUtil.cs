@@ -23,7 +23,7 @@ namespace Obrotro.Health.api
 
 
         /// <summary>
-        /// The column order must match the order of the Append calls in WriteSVC: 13 columns,
+        /// The column order must match the order of the Append calls in WriteCSV: 13 columns,
         /// ending with Session ID.
         /// </summary>
         string mHeaderText = "Output ThinWire Bandwidth,Output Audio Bandwidth,CPU Load,ICA Round Trip Time,ICA latency,Output Print Bandwidth,Input Drive Bandwidth,Output Drive Bandwidth,FPS Value,Connection State,Time Stamp,Is UDP,Session ID";
@@ -86,7 +86,7 @@ namespace Obrotro.Health.api
         /// Writes a header if the file is new, then appends one row per session, but only when at
         /// least one session is not idle.
         /// </summary>
-        public void WriteSVC(string fileDirectory, Dictionary<string, CQIMetrics> sessionDict)
+        public void WriteCSV(string fileDirectory, Dictionary<string, CQIMetrics> sessionDict)
         {
             // Checking if the directory exists in that path or not. Else Creating the directory
             if (!Directory.Exists(fileDirectory))

@@ -93,14 +93,14 @@ namespace Obrotro.Health.api
 
 			// Holds the native function's result; it stays false when the function cannot be
 			// called.
-			bool isEnableTransparentSessionReliability = false;
+			bool bRet = false;
 			// Both out values start empty, so callers see Zero and 0 when no native call was made.
 			ppBuffer = IntPtr.Zero;
 			pBytesReturned = 0;
 
 			if (mWFQuerySessionInformationDelegate != null)
 			{
-				isEnableTransparentSessionReliability = mWFQuerySessionInformationDelegate(hServer, sessionId, WFInfoClass, out ppBuffer, out pBytesReturned);
+				bRet = mWFQuerySessionInformationDelegate(hServer, sessionId, WFInfoClass, out ppBuffer, out pBytesReturned);
 			}
 			else if (mWfapiModule != IntPtr.Zero)
 			{
@@ -114,7 +114,7 @@ namespace Obrotro.Health.api
 					mWFQuerySessionInformationDelegate = Marshal.GetDelegateForFunctionPointer<WFQuerySessionInformationDelegate>(pWFQuerySessionInformation);
 
 					// Call managed delegate
-					isEnableTransparentSessionReliability = mWFQuerySessionInformationDelegate(hServer, sessionId, WFInfoClass, out ppBuffer, out pBytesReturned);
+					bRet = mWFQuerySessionInformationDelegate(hServer, sessionId, WFInfoClass, out ppBuffer, out pBytesReturned);
 				}
 				else
 				{
@@ -125,7 +125,7 @@ namespace Obrotro.Health.api
 
 			Logger.TraceExit("WFQuerySessionInformation");
 
-			return isEnableTransparentSessionReliability;
+			return bRet;
 		}
 
 		#region IDisposable

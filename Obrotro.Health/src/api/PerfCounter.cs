@@ -42,7 +42,7 @@ namespace Obrotro.Health.api
             if (String.IsNullOrEmpty(mCategoryName))
             {
                 // The message text becomes the parameter name of the exception.
-                throw new ArgumentNullException(string.Format("category name"));
+                throw new ArgumentNullException("category name");
             }
 
             // A category that is not installed has no instances.

@@ -144,16 +144,16 @@ namespace Obrotro.Health.api
 
         public static string GetBrokerAgentServicePath()
         {
-            string str = string.Empty;
+            string path = string.Empty;
             object value = RegistryAccessor.GetValue(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\BrokerAgent", "ImagePath");
             if (value != null)
             {
-                str = value.ToString();
+                path = value.ToString();
             }
             // The service ImagePath may be quoted. File.Exists needs the bare path. A missing
             // value yields an empty string, which IsVDAInstalled treats as not installed.
-            str = Regex.Replace(str, "\"", "");
-            return str;
+            path = Regex.Replace(path, "\"", "");
+            return path;
         }
 
         public static bool IsICASession => GetSessionProtocol(getCurrentSessionId()) == WtsProtocolType.WTS_PROTOCOL_TYPE_ICA;
@@ -412,9 +412,9 @@ namespace Obrotro.Health.api
         /// files exist. After that only files created over three months ago go, so the count can
         /// stay above 100.
         /// </summary>
-        public static void DeleteOldCsvFile(string csvFilePath)
+        public static void DeleteOldCsvFile(string directory)
         {
-            var files = new DirectoryInfo(csvFilePath).GetFiles("*.old.csv")
+            var files = new DirectoryInfo(directory).GetFiles("*.old.csv")
                         .OrderByDescending(x => x.LastWriteTime);
 
             if (files.Count() > 100)
