@@ -36,8 +36,8 @@ namespace Obrotro.Health.BusinessLogic
         internal List<CEIPDataStruct> dataList = new List<CEIPDataStruct>();
         protected DataProviderManager mDataProviderManager;
         private CEIPDataProvider mCeipDataProvider;
-        internal int excellentFlag;
-        internal int nonExcellentFlag;
+        internal int excellentSampleCount;
+        internal int nonExcellentSampleCount;
         internal int dataCollectionTimes;
         internal int exceptionCount;
         internal int autoPopUpTimes;
@@ -70,10 +70,10 @@ namespace Obrotro.Health.BusinessLogic
                 {
                     var serviceStr = serviceDefinition.Split("|".ToCharArray());
                     string path = Path.GetFullPath(serviceStr[0]);
-                    string fully = serviceStr[1];
+                    string typeName = serviceStr[1];
                     Assembly assembly = System.Reflection.Assembly.LoadFile(path);
                     // The created type must derive from CtxHealthService, or the cast throws.
-                    mInstance = (CtxHealthService)assembly.CreateInstance(fully);
+                    mInstance = (CtxHealthService)assembly.CreateInstance(typeName);
                 }
                 else
                 {
@@ -305,8 +305,7 @@ namespace Obrotro.Health.BusinessLogic
                         Logger.TraceMsgNoSrc("Published Name: {0}", sessionDataProvider.PublishedName);
                     }
 
-                    var clientName = sessionDataProvider.ClientName;
-                    Logger.TraceMsgNoSrc("Client Name: {0}", clientName);
+                    Logger.TraceMsgNoSrc("Client Name: {0}", sessionDataProvider.ClientName);
                 }
 
                 var clientDataProvider = mDataProviderManager.GetProvider<ClientDataProvider>();
@@ -322,10 +321,10 @@ namespace Obrotro.Health.BusinessLogic
                     Logger.TraceMsgNoSrc("Client Platform: {0}", clientDataProvider.Platform);
                 }
 
-                var VDADataProvider = mDataProviderManager.GetProvider<VDADataProvider>();
-                if (VDADataProvider != null)
+                var vdaDataProvider = mDataProviderManager.GetProvider<VDADataProvider>();
+                if (vdaDataProvider != null)
                 {
-                    Logger.TraceMsgNoSrc("VDA Version: {0}", VDADataProvider.Version);
+                    Logger.TraceMsgNoSrc("VDA Version: {0}", vdaDataProvider.Version);
                 }
 
                 var systemInfoDataProvider = mDataProviderManager.GetProvider<SystemInfoDataProvider>();
@@ -446,7 +445,7 @@ namespace Obrotro.Health.BusinessLogic
             }
             kv["cd19"] = mCeipDataProvider.ThroughNetScaler;
         }
-        private void upLoadToGAInsights(SessionStage ss, CEIPDataStruct ceipDataStrut = null)
+        private void upLoadToGAInsights(SessionStage ss, CEIPDataStruct ceipDataStruct = null)
         {
             // This check runs before mGA is used, so with HRBS fully disabled nothing is sent even
             // if GAInsights could not be created.
@@ -487,7 +486,7 @@ namespace Obrotro.Health.BusinessLogic
                     break;
                 case SessionStage.MiddleSession:
                     kv = mGA.GetEventDictionary("CQI", "MiddleSession", "Collect");
-                    getCustomData(kv, ceipDataStrut);
+                    getCustomData(kv, ceipDataStruct);
                     break;
             }
             SendGADataPoint(mGA, kv);
@@ -556,8 +555,7 @@ namespace Obrotro.Health.BusinessLogic
                             else
                             {
                                 // Update the counters with new session Name
-                                var sessionName = sessionDataProvider.SessionName;
-                                mNetworkCounters.UpdateSessionName(sessionName);
+                                mNetworkCounters.UpdateSessionName(sessionDataProvider.SessionName);
 
                                 // Restart counters.
                                 mNetworkCounters.RestartCounters();
@@ -763,8 +761,8 @@ namespace Obrotro.Health.BusinessLogic
                 ceipData.state = strength;
 
                 //To reduce CPU and disk usage, a sample with an unchanged state is only stored
-                //1.after excellentFlag passes its threshold while the state stays excellent.
-                //2.after nonExcellentFlag passes its threshold while the state stays non-excellent.
+                //1.after excellentSampleCount passes its threshold while the state stays excellent.
+                //2.after nonExcellentSampleCount passes its threshold while the state stays non-excellent.
                 lock (dataList)
                 {
                     if (dataList.Count > 0)
@@ -775,12 +773,12 @@ namespace Obrotro.Health.BusinessLogic
                             // The post-increment compares the old value, so an unchanged Excellent
                             // state is stored again only after 302 samples (counter values 0 through
                             // 301). The counter resets only when a sample is stored.
-                            if (lastEle.state != ceipData.state || excellentFlag++ > 300)
+                            if (lastEle.state != ceipData.state || excellentSampleCount++ > 300)
                             {
                                 dataList.Add(ceipData);
                                 upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
                                 dataCollectionTimes++;
-                                excellentFlag = 0;
+                                excellentSampleCount = 0;
                             }
                         }
                         else
@@ -788,12 +786,12 @@ namespace Obrotro.Health.BusinessLogic
                             // The non-excellent threshold is lower than the excellent one: an
                             // unchanged state is stored again after 122 samples. Any state change is
                             // stored at once and resets this counter.
-                            if (lastEle.state != ceipData.state || nonExcellentFlag++ > 120)
+                            if (lastEle.state != ceipData.state || nonExcellentSampleCount++ > 120)
                             {
                                 dataList.Add(ceipData);
                                 upLoadToGAInsights(SessionStage.MiddleSession, ceipData);
                                 dataCollectionTimes++;
-                                nonExcellentFlag = 0;
+                                nonExcellentSampleCount = 0;
                             }
                         }
                     }
@@ -933,11 +931,10 @@ namespace Obrotro.Health.BusinessLogic
                 mInitialNotification = false;
                 Logger.TraceCriticalMsg(MethodBase.GetCurrentMethod().Name, "Initial Connection Notification strength: User Notification is {0}", eventargs.ConnectionStrength);
 
-                // do not show balance[notification state remains gray and log remains same]
-                var doNotShowFirstNotification = PolicyConfiguration.Instance.DoNotShowFirstNotification;
+                // do not show balloon[notification state remains gray and log remains same]
                 // With this policy the first result is only logged, so the front end keeps its
                 // gray no-data state until a later change raises an event.
-                if (doNotShowFirstNotification)
+                if (PolicyConfiguration.Instance.DoNotShowFirstNotification)
                 {
                     LogNotificationAttributes(eventargs);
                     return;
@@ -1006,10 +1003,10 @@ namespace Obrotro.Health.BusinessLogic
             long result = -1; // 1MB = 1024*1024
             // The first three characters of the temp path, such as "C:\", are compared with drive
             // root names. A UNC temp path matches no drive and gives -1.
-            var tmp = Path.GetTempPath().Substring(0, 3);
+            var tempPathRoot = Path.GetTempPath().Substring(0, 3);
             foreach (var drive in DriveInfo.GetDrives())
             {
-                if (drive.Name == tmp)
+                if (drive.Name == tempPathRoot)
                 {
                     // Bytes are converted to whole megabytes: 5368709120 bytes gives 5120.
                     result = drive.AvailableFreeSpace / 1048576;

@@ -120,16 +120,14 @@ namespace Obrotro.Health.BusinessLogic
 				// are kept.
 				if (!string.IsNullOrEmpty(value))
 				{
-					var logFileName = value;
-
 					// The size check runs before the name is recorded, so an oversized file is
 					// handled before anything writes to it.
-					Obrotro.Health.Utilities.FileUtilities.CheckLogFileSizeAndDelete(logFileName);
+					Obrotro.Health.Utilities.FileUtilities.CheckLogFileSizeAndDelete(value);
 					
-					ConfigurationManager.AppSettings.Set("LogFileName", logFileName);
+					ConfigurationManager.AppSettings.Set("LogFileName", value);
 					
 					mLogToFile = true;
-					mLogFileName = logFileName;
+					mLogFileName = value;
 				}
 			}
 		}

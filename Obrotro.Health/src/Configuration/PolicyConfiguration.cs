@@ -305,9 +305,8 @@ namespace Obrotro.Health.api
         {
             try
             {
-                // Machine policy comes first, then user policy. How GetValue uses this order is
-                // not shown here, so check it before reordering. Each read passes the current
-                // field as its fallback, so a missing value keeps the hard-coded default.
+                // Machine policy comes first, then user policy: GetValue takes the first key that
+                // has the value. Each read passes the current field as its fallback, so a missing value keeps the hard-coded default.
                 RegistryKey[] registryPreferenceSequence = new[] { Registry.LocalMachine, Registry.CurrentUser };
 
                 #region CQI

@@ -112,11 +112,11 @@ namespace Obrotro.Health.DataAccess
                 try
                 {
                     // OpenSubKey opens read-only and returns null when the subkey is absent.
-                    RegistryKey hklKey = rk.OpenSubKey(subKeyName);
-                    if (hklKey != null)
+                    RegistryKey subKey = rk.OpenSubKey(subKeyName);
+                    if (subKey != null)
                     {
-                        retVal = hklKey.GetValue(valueName, defaultValue);
-                        hklKey.Close();
+                        retVal = subKey.GetValue(valueName, defaultValue);
+                        subKey.Close();
                     }
                 }
                 catch (Exception ex)
@@ -207,11 +207,11 @@ namespace Obrotro.Health.DataAccess
                     // CreateSubKey opens the subkey for writing and creates any missing levels.
                     // The method returns false for a null root key or on any exception, such as
                     // access denied or a value that does not fit kind; the exception is logged.
-                    using (RegistryKey hklKey = rk.CreateSubKey(subKeyName))
+                    using (RegistryKey subKey = rk.CreateSubKey(subKeyName))
                     {
-                        if (hklKey != null)
+                        if (subKey != null)
                         {
-                            hklKey.SetValue(valueName, value, kind);
+                            subKey.SetValue(valueName, value, kind);
                             retVal = true;
                         }
                     }

@@ -88,14 +88,14 @@ namespace Obrotro.Health.DataProviders
             {
                 string functionName = "WFGetActiveProtocol";
 
-                IntPtr pProtocol = Kernel32API.GetProcAddress(mWfapiModule, functionName);
+                IntPtr pWFGetActiveProtocol = Kernel32API.GetProcAddress(mWfapiModule, functionName);
                 // A missing export only logs a warning and leaves the delegate null, so every
                 // later call repeats the lookup and logs again.
-                if (pProtocol != IntPtr.Zero)
+                if (pWFGetActiveProtocol != IntPtr.Zero)
                 {
                     // The delegate is cached here, so only the first successful call pays for
                     // GetProcAddress.
-                    mWFGetActiveProtocolDelegate = (WFGetActiveProtocolDelegate)Marshal.GetDelegateForFunctionPointer(pProtocol, typeof(WFGetActiveProtocolDelegate));
+                    mWFGetActiveProtocolDelegate = (WFGetActiveProtocolDelegate)Marshal.GetDelegateForFunctionPointer(pWFGetActiveProtocol, typeof(WFGetActiveProtocolDelegate));
                     wfProtocol = mWFGetActiveProtocolDelegate(sessionId);
                 }
                 else
@@ -141,12 +141,12 @@ namespace Obrotro.Health.DataProviders
                 // the buffer is UTF-16.
                 string functionName = "WFQuerySessionInformationW";
 
-                IntPtr pProtocol = Kernel32API.GetProcAddress(mWfapiModule, functionName);
+                IntPtr pWFQuerySessionInformation = Kernel32API.GetProcAddress(mWfapiModule, functionName);
                 // Same as the protocol lookup: on failure nothing is cached, and each call retries
                 // and warns again.
-                if (pProtocol != IntPtr.Zero)
+                if (pWFQuerySessionInformation != IntPtr.Zero)
                 {
-                    mWFQuerySessionInformationDelegate = (WFQuerySessionInformationDelegate)Marshal.GetDelegateForFunctionPointer(pProtocol, typeof(WFQuerySessionInformationDelegate));
+                    mWFQuerySessionInformationDelegate = (WFQuerySessionInformationDelegate)Marshal.GetDelegateForFunctionPointer(pWFQuerySessionInformation, typeof(WFQuerySessionInformationDelegate));
                     bRet = mWFQuerySessionInformationDelegate(hServer, sessionId, WFInfoClass, out ppBuffer, out pBytesReturned);
                 }
                 else

@@ -6,7 +6,6 @@ using Obrotro.Health.Utilities;
 
 namespace Obrotro.Health.DataProviders
 {
-    #region No Dependancy
     /// <summary>
     /// Holds one provider instance per concrete type and fans data collection out to the thread
     /// pool; the dictionary is guarded by mSyncLock except on reads through GetProvider.
@@ -104,7 +103,7 @@ namespace Obrotro.Health.DataProviders
             {
                 lock (mSyncLock)
                 {
-                    mProviders[DataProviderType] = (BaseDataProvider)provider;
+                    mProviders[DataProviderType] = provider;
                 }
             }
         }
@@ -272,5 +271,4 @@ namespace Obrotro.Health.DataProviders
             return true;
         }
     }
-    #endregion
 }

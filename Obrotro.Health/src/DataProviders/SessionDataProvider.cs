@@ -10,7 +10,6 @@ using System.Reflection;
 
 namespace Obrotro.Health.DataProviders
 {
-    #region No Dependancy
     public enum ICASessionType { Desktop, Seamless };
     public enum WtsProtocolType { WTS_PROTOCOL_TYPE_CONSOLE, WTS_PROTOCOL_TYPE_ICA, WTS_PROTOCOL_TYPE_RDP, WTS_PROTOCOL_TYPE_UNKNOWN = -1 };
 
@@ -156,7 +155,7 @@ namespace Obrotro.Health.DataProviders
                 // Console (0) is treated like unknown and rechecked through the session library,
                 // because a result of console may not be final. Protocols other than those in the
                 // switch keep the earlier value.
-                if ((sessionType == 0) || (sessionType == WtsProtocolType.WTS_PROTOCOL_TYPE_UNKNOWN))
+                if ((sessionType == WtsProtocolType.WTS_PROTOCOL_TYPE_CONSOLE) || (sessionType == WtsProtocolType.WTS_PROTOCOL_TYPE_UNKNOWN))
                 {
                     CtxWfApiLibrary ctxWfApiLibrary = new CtxWfApiLibrary();
                     WF_PROTOCOL activeProtocol = ctxWfApiLibrary.WFGetActiveProtocol((int)sessionId);
@@ -223,5 +222,4 @@ namespace Obrotro.Health.DataProviders
 
 
     }
-    #endregion
 }

@@ -4,7 +4,6 @@ using System.Management;
 
 namespace Obrotro.Health.DataProviders
 {
-    #region No Dependancy
     /// <summary>
     ///  A collection that returns information about the version of the OS and bitness
     /// </summary>
@@ -64,5 +63,4 @@ namespace Obrotro.Health.DataProviders
             }
         }
     }
-    #endregion
 }

@@ -7,7 +7,6 @@ using System.Reflection;
 
 namespace Obrotro.Health.DataProviders
 {
-    #region No Dependancy
     /// <summary>
     /// Equality is by Name alone, so two entries with the same name and different versions compare
     /// equal. GetHashCode is not overridden, so hashed collections do not use this equality.
@@ -149,19 +148,19 @@ namespace Obrotro.Health.DataProviders
                     // Parsing assumes a fixed shape: the first child at each of three levels.
                     // Item(0) returns null when a level has no children, and the null access that
                     // follows throws, which the catch below logs.
-                    XmlNode node2 = node.ChildNodes.Item(0);
-                    if (node2.HasChildNodes)
+                    XmlNode rootNode = node.ChildNodes.Item(0);
+                    if (rootNode.HasChildNodes)
                     {
-                        XmlNode node3 = node2.ChildNodes.Item(0);
-                        if (node3.HasChildNodes)
+                        XmlNode productNode = rootNode.ChildNodes.Item(0);
+                        if (productNode.HasChildNodes)
                         {
-                            XmlNode node4 = node3.ChildNodes.Item(0);
-                            if (node4.HasChildNodes)
+                            XmlNode componentsNode = productNode.ChildNodes.Item(0);
+                            if (componentsNode.HasChildNodes)
                             {
                                 // Cleared only when the component level exists, so a reload with
                                 // other XML can leave the old list in place.
                                 mComponents.Clear();
-                                foreach (XmlNode childNode in node4.ChildNodes)
+                                foreach (XmlNode childNode in componentsNode.ChildNodes)
                                 {
                                     string name = "";
                                     string ver = "";
@@ -185,7 +184,7 @@ namespace Obrotro.Health.DataProviders
                         }
 
                         // And go through the children looking for getting XenApp/Desktop version at the same time
-                        foreach (XmlNode childNode in node3.ChildNodes)
+                        foreach (XmlNode childNode in productNode.ChildNodes)
                         {
                             if (!string.IsNullOrEmpty(childNode.Name) && childNode.Name.Equals("VersionNumber"))
                             {
@@ -206,5 +205,4 @@ namespace Obrotro.Health.DataProviders
         }
 
     }
-    #endregion
 }
