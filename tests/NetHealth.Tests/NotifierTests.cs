@@ -39,10 +39,10 @@ namespace Obrotro.NetHealth.Tests
                 notifier.Hide();
 
                 notifier.IsNotificationToggleOn = true;
-                notifier.iSnoozeTime = DateTime.Now.AddMinutes(30);
+                notifier.snoozeUntil = DateTime.Now.AddMinutes(30);
                 notifier.Popup(Screen, CQINotifierData.Instance, false);
                 Assert.False(NotificationShown());
-                notifier.iSnoozeTime = DateTime.Now.AddMinutes(-1);
+                notifier.snoozeUntil = DateTime.Now.AddMinutes(-1);
                 notifier.Popup(Screen, CQINotifierData.Instance, false);
                 Assert.True(NotificationShown());
                 notifier.Hide();
@@ -76,10 +76,10 @@ namespace Obrotro.NetHealth.Tests
                     notifier.selectItem = 0;
                     int snoozeCount = CQINotifierData.Instance.SnoozeCount;
                     Click(panel, 30, 100);
-                    DateTime? snoozedUntil = notifier.iSnoozeTime;
+                    DateTime? snoozedUntil = notifier.snoozeUntil;
                     Assert.InRange(snoozedUntil.Value, DateTime.Now.AddMinutes(239), DateTime.Now.AddMinutes(240));
                     Click(panel, 30, 200);
-                    Assert.Equal(snoozedUntil, notifier.iSnoozeTime);
+                    Assert.Equal(snoozedUntil, notifier.snoozeUntil);
                     Assert.Equal(snoozeCount + 1, CQINotifierData.Instance.SnoozeCount);
                 }
                 notifier.Hide();

@@ -253,22 +253,22 @@ namespace Obrotro.NetHealth
             int timeStampFilter = 1562214666;
 
             //First check (latest) compressed ST, if ST timestamp is ok, then check CT (aggregated) timestamp
-            int ttimeStamp = GetSectionTimeStamp(0);
-            String jsonSttring = null;
+            int stTimestamp = GetSectionTimeStamp(0);
+            String jsonStString = null;
 
             int ctTimestamp = 0;
             String jsonCtString = null;
 
             // A timestamp at or below this fixed filter is treated as no valid data in the first
             // section.
-            if (ttimeStamp > timeStampFilter)
+            if (stTimestamp > timeStampFilter)
             {
                 //Get the SessionState Data
-                jsonSttring = GetJsonString(0);
+                jsonStString = GetJsonString(0);
             }
 
 
-            if (jsonSttring != null)
+            if (jsonStString != null)
             {
                 ctTimestamp = GetSectionTimeStamp(2 * 1024);
                 int tTimeDiff = timeStampNow - ctTimestamp;
@@ -289,15 +289,15 @@ namespace Obrotro.NetHealth
                     else if (tTimeDiff > 22 || tTimeDiff <= 7)
                     {
                         //Get CT_Yesterday JSON string
-                        jsonCtString = GetJsonString((1024 * 1024 + (50 * 1024)));
+                        jsonCtString = GetJsonString(1024 * 1024 + 50 * 1024);
                     }
                 }
             }
 
-            Dictionary<string, CQIMetricsUI> deserializedProduct = null;
+            Dictionary<string, CQIMetricsUI> metricsBySession = null;
             if (jsonCtString != null)
             {
-                deserializedProduct = JsonConvert.DeserializeObject<Dictionary<string, CQIMetricsUI>>(jsonCtString);
+                metricsBySession = JsonConvert.DeserializeObject<Dictionary<string, CQIMetricsUI>>(jsonCtString);
             }
 
             CQIMetricsUI cqiMetricsUI = null;
@@ -306,7 +306,7 @@ namespace Obrotro.NetHealth
 
             // A missing or unreadable section gives an empty sequence, so the loop finds no entry
             // and no event is raised.
-            var filteredFields = deserializedProduct ?? Enumerable.Empty<KeyValuePair<string, CQIMetricsUI>>();
+            var filteredFields = metricsBySession ?? Enumerable.Empty<KeyValuePair<string, CQIMetricsUI>>();
             foreach (var field in filteredFields)
             {
                 if (field.Key == thisSessionId)

@@ -127,14 +127,14 @@ namespace Obrotro.NetHealth
                         CQINotifierData notifierData = CQINotifierData.Instance;
                         notifierData.ProtocolValue = "TCP"; //by default system tray shows only 'TCP' protocol value till polling data from CQI Service shows otherwise.
                         CQIForm cqiForm = new CQIForm(notifierData, Utility.IsSeamlessSession());
-                        ThreadStart tDelegateSMW = delegate ()
+                        ThreadStart startWalker = delegate ()
                         {
                             MemorySectionWalker.Instance.start();
                         };
                         // The walker is started on a separate thread because its constructor can
                         // retry for minutes; Application.Run shows the form meanwhile. It is a
                         // background thread, so closing the form ends the process.
-                        new Thread(tDelegateSMW) { IsBackground = true }.Start();
+                        new Thread(startWalker) { IsBackground = true }.Start();
                         Application.Run(cqiForm);
                     }
                     else

@@ -61,11 +61,11 @@ namespace obrotro.cqiui
         {
             get
             {
-                var Params = base.CreateParams;
+                var createParams = base.CreateParams;
                 // 0x8 is WS_EX_TOPMOST, so the window is topmost from the moment it is created and
                 // does not wait for the TopMost property to be applied later.
-                Params.ExStyle |= 0x8; // TOPMOST
-                return Params;
+                createParams.ExStyle |= 0x8; // TOPMOST
+                return createParams;
             }
         }
 
@@ -259,9 +259,9 @@ namespace obrotro.cqiui
             // This queries the current session's row on every paint. When several rows come back
             // the last one is used. When none come back, the ProtocolValue already held is drawn
             // unchanged.
-            var wmiAccesor = new WMIAccessor("root\\obrotro\\hdx", "Obrotro_Sessions",
+            var wmiAccessor = new WMIAccessor("root\\obrotro\\hdx", "Obrotro_Sessions",
                 string.Format("SessionID = {0}", sessionID));
-            var hdxobjEnum = wmiAccesor.QueryObjects();
+            var hdxobjEnum = wmiAccessor.QueryObjects();
             if (hdxobjEnum.Count > 0)
             {
                 var isUDPProtocol = WMIAccessor.GetPropertyData<bool>(hdxobjEnum[hdxobjEnum.Count - 1],
@@ -396,22 +396,22 @@ namespace obrotro.cqiui
                 switch (Parent.selectItem)
                 {
                     case 0:
-                        Parent.iSnoozeTime = null;
+                        Parent.snoozeUntil = null;
                         break;
                     case 1:
-                        Parent.iSnoozeTime = DateTime.Now.AddMinutes(30);
+                        Parent.snoozeUntil = DateTime.Now.AddMinutes(30);
                         CQINotifierData.Instance.SnoozeCount++;
                         break;
                     case 2:
-                        Parent.iSnoozeTime = DateTime.Now.AddMinutes(240);
+                        Parent.snoozeUntil = DateTime.Now.AddMinutes(240);
                         CQINotifierData.Instance.SnoozeCount++;
                         break;
                     case 3:
-                        Parent.iSnoozeTime = DateTime.Now.AddMinutes(480);
+                        Parent.snoozeUntil = DateTime.Now.AddMinutes(480);
                         CQINotifierData.Instance.SnoozeCount++;
                         break;
                     default:
-                        Parent.iSnoozeTime = null;
+                        Parent.snoozeUntil = null;
                         break;
                 }
             }

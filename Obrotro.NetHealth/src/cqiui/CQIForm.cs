@@ -76,14 +76,14 @@ namespace obrotro.cqiui
                 if (isSeamless)
                 {
                     // Get foreground window
-                    var foregroudWnd = NativeAPI.GetForegroundWindow();
-                    if (foregroudWnd == IntPtr.Zero)
+                    var foregroundWnd = NativeAPI.GetForegroundWindow();
+                    if (foregroundWnd == IntPtr.Zero)
                     {
                         return;
                     }
 
                     NativeAPI.RECT notificationCoordinates;
-                    if (!NativeAPI.DetermineNotificationCoordinates(foregroudWnd, out notificationCoordinates))
+                    if (!NativeAPI.DetermineNotificationCoordinates(foregroundWnd, out notificationCoordinates))
                     {
                         return;
                     }
@@ -91,23 +91,23 @@ namespace obrotro.cqiui
                     // Attach to foreground window if not already attached 
                     if (NativeAPI.IsWindowsAttached())
                     {
-                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "windows already attached{0}{1}",
-                            mForegroundWnd, foregroudWnd);
+                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "windows already attached{0}{1}",
+                            mForegroundWnd, foregroundWnd);
                         // A different foreground window means the old hooks are removed before the
                         // notifier is attached to the new window.
-                        if (mForegroundWnd != foregroudWnd)
+                        if (mForegroundWnd != foregroundWnd)
                         {
                             NativeAPI.NotificationCleanup();
-                            NativeAPI.AttachToWindow(foregroudWnd, mWinEventProcDelegate);
-                            mForegroundWnd = foregroudWnd;
-                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "windows reattached");
+                            NativeAPI.AttachToWindow(foregroundWnd, mWinEventProcDelegate);
+                            mForegroundWnd = foregroundWnd;
+                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "windows reattached");
                         }
                     }
                     else
                     {
                         // attach to Foreground window
-                        NativeAPI.AttachToWindow(foregroudWnd, mWinEventProcDelegate);
-                        mForegroundWnd = foregroudWnd;
+                        NativeAPI.AttachToWindow(foregroundWnd, mWinEventProcDelegate);
+                        mForegroundWnd = foregroundWnd;
                     }
 
 
@@ -191,12 +191,12 @@ namespace obrotro.cqiui
                 switch (eventType)
                 {
                     case NativeAPI.EventConstants.EVENT_SYSTEM_FOREGROUND:
-                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Foreground");
+                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Foreground");
                         // Another window has come to the foreground, so the notifier is hidden and
                         // detached. The next Popup attaches it to the new window.
                         if (mForegroundWnd != hwnd)
                         {
-                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Foregroundif{0},{1}",
+                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Foregroundif{0},{1}",
                                 mForegroundWnd, hwnd);
                             cqiNotifier1.Hide();
                             NativeAPI.NotificationCleanup();
@@ -205,10 +205,10 @@ namespace obrotro.cqiui
                         break;
                     // When App shifting the windows
                     case NativeAPI.EventConstants.EVENT_SYSTEM_MOVESIZESTART:
-                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Movestart");
+                        Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Movestart");
                         if (mForegroundWnd == hwnd)
                         {
-                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Movestart if");
+                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Movestart if");
                             cqiNotifier1.Hide();
                         }
 
@@ -222,12 +222,12 @@ namespace obrotro.cqiui
                             // position. When the coordinates cannot be worked out it is detached.
                             if (NativeAPI.DetermineNotificationCoordinates(mForegroundWnd, out rect))
                             {
-                                Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Moveend if");
+                                Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Moveend if");
                                 Popup();
                                 return;
                             }
 
-                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, 16, "Moveend else");
+                            Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, Logger.MessageLevel.Function, "Moveend else");
                             NativeAPI.NotificationCleanup();
                         }
 
@@ -295,7 +295,6 @@ namespace obrotro.cqiui
         private void InitializeComponent()
         {
             components = new Container();
-            var resources = new ComponentResourceManager(typeof(CQIForm));
             Tray = new NotifyIcon(components);
             cqiNotifier1 = new CQINotifier();
             SuspendLayout();

@@ -81,7 +81,7 @@ namespace obrotro.cqiui
         /// <summary>
         /// Automatic popups stay away until this time
         /// </summary>
-        public DateTime? iSnoozeTime;
+        public DateTime? snoozeUntil;
 
         internal CQIDetailForm frmDetail;
 
@@ -100,10 +100,10 @@ namespace obrotro.cqiui
         public void Popup(Rectangle bounds, CQINotifierData data, bool openByUser)
         {
             CqiData = data;
-            if (!openByUser && (!IsNotificationToggleOn || (iSnoozeTime.HasValue && DateTime.Now < iSnoozeTime.Value)))
+            if (!openByUser && (!IsNotificationToggleOn || (snoozeUntil.HasValue && DateTime.Now < snoozeUntil.Value)))
             {
                 Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Notification not shown: notifications on: {0}, snoozed until: {1}",
-                    IsNotificationToggleOn, iSnoozeTime);
+                    IsNotificationToggleOn, snoozeUntil);
                 return;
             }
 

@@ -112,7 +112,7 @@ namespace obrotro.cqiui
 
             // Register for foreground change notifications.
             mWinForegroundEventHook = SetWinEventHook(EventConstants.EVENT_SYSTEM_FOREGROUND, EventConstants.EVENT_SYSTEM_FOREGROUND,
-                                                                    IntPtr.Zero, eventCallback, 0, 0, EventFlags.WINEVENT_SKIPOWNPROCES);
+                                                                    IntPtr.Zero, eventCallback, 0, 0, EventFlags.WINEVENT_SKIPOWNPROCESS);
             if (mWinForegroundEventHook == IntPtr.Zero)
             {
                 result = false;
@@ -126,7 +126,7 @@ namespace obrotro.cqiui
             // foreground hook above uses 0, 0 and so covers every process and thread.
             uint threadId = GetWindowThreadProcessId(hwnd, out processId);
             mWinMoveSizeEventHook = SetWinEventHook(EventConstants.EVENT_SYSTEM_MOVESIZESTART, EventConstants.EVENT_SYSTEM_MOVESIZEEND,
-                                                    IntPtr.Zero, eventCallback, processId, threadId, EventFlags.WINEVENT_SKIPOWNPROCES);
+                                                    IntPtr.Zero, eventCallback, processId, threadId, EventFlags.WINEVENT_SKIPOWNPROCESS);
             if (mWinMoveSizeEventHook == IntPtr.Zero)
             {
                 result = false;
@@ -323,7 +323,7 @@ namespace obrotro.cqiui
             /// <summary>
             /// Events raised by this process are not delivered to the callback.
             /// </summary>
-            WINEVENT_SKIPOWNPROCES = 2
+            WINEVENT_SKIPOWNPROCESS = 2
         }
 
         /// Setting location of appbar
