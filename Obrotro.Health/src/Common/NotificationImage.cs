@@ -12,15 +12,13 @@ namespace Obrotro.Health.Common
     }
 
     /// <summary>
-    /// Tray icon for a state; Yellow and NoData are the Orange and Gray icons
+    /// Tray icon for a state
     /// </summary>
     public enum TrayIcon
     {
         Gray,
         Green,
         Orange,
-        Red,
-        Yellow = Orange,
-        NoData = Gray
+        Red
     }
 }

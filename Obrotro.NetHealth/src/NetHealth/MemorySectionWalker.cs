@@ -386,21 +386,21 @@ namespace Obrotro.NetHealth
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.FileRedirectionMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Orange;
                     break;
 
                 case SessionState.BusyCPU:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.HighLoadCPUMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Orange;
                     break;
 
                 case SessionState.BusyGraphLag:
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.GraphicRichMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Orange;
                     break;
 
                 case SessionState.BusyGraphSmooth:
@@ -414,14 +414,14 @@ namespace Obrotro.NetHealth
                     tCQINotifierData.NotificationTitle = Message.BusyTitle;
                     tCQINotifierData.NotificationMessage = Message.OnPrintingMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Orange;
                     break;
 
                 case SessionState.Weak:
                     tCQINotifierData.NotificationTitle = Message.WeakConnectionTitle;
                     tCQINotifierData.NotificationMessage = PolicyConfiguration.Instance.WeakConnectionNotificationMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.Yellow;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Yellow;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Orange;
                     break;
 
                 case SessionState.Poor:
@@ -436,7 +436,7 @@ namespace Obrotro.NetHealth
                     tCQINotifierData.NotificationTitle = Message.NoDataTitle;
                     tCQINotifierData.NotificationMessage = Message.NoDataMsg;
                     tCQINotifierData.NotificationImageName = Common.NotificationImage.NoData;
-                    tCQINotifierData.TrayResourcename = Common.TrayIcon.NoData;
+                    tCQINotifierData.TrayResourcename = Common.TrayIcon.Gray;
                     break;
             }
 
