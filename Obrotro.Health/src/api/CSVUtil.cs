@@ -73,12 +73,12 @@ namespace Obrotro.Health.api
         /// Closing flushes and releases the file. Setting the parameter to null clears only the
         /// local copy; the caller's variable still holds the closed writer.
         /// </summary>
-        public void Close(StreamWriter mWriter)
+        public void Close(StreamWriter writer)
         {
-            if (mWriter != null)
+            if (writer != null)
             {
-                mWriter.Close();
-                mWriter = null;
+                writer.Close();
+                writer = null;
             }
         }
 
@@ -103,15 +103,15 @@ namespace Obrotro.Health.api
             Encoding encoding = Encoding.GetEncoding(Encoding.UTF8.CodePage,
                                          new EncoderReplacementFallback(),
                                          new DecoderExceptionFallback());
-            StreamWriter mWriter = null;
+            StreamWriter writer = null;
 
             // The header is written only when the file does not exist, so appends never repeat it;
             // a file removed by the size check gets a fresh header on the next call.
             if (!File.Exists(CSVFile))
             {
-                using (mWriter = new StreamWriter(CSVFile, true, encoding))
+                using (writer = new StreamWriter(CSVFile, true, encoding))
                 {
-                    mWriter.Write(mHeaderText + Environment.NewLine);
+                    writer.Write(mHeaderText + Environment.NewLine);
                 }
 
             }
@@ -137,58 +137,58 @@ namespace Obrotro.Health.api
                 {
                     // Each row gets its own timestamp, so rows from one call can differ slightly.
                     string timestamp = Utility.GetTimeStamp();
-                    CQIMetrics mCqiMetric = session.Value;
+                    CQIMetrics cqiMetric = session.Value;
 
                     // Append ThinWire bandwidth
-                    sb.Append(mCqiMetric.OutputThinWireBandwidth);
+                    sb.Append(cqiMetric.OutputThinWireBandwidth);
                     // Values are written unquoted, so no value may contain a comma or line break
                     // without shifting the columns.
                     sb.Append(",");
                     // Append audio bandwidth
-                    sb.Append(mCqiMetric.OutputAudioBandwidth);
+                    sb.Append(cqiMetric.OutputAudioBandwidth);
                     sb.Append(",");
                     // Append CPU load
-                    sb.Append(mCqiMetric.CPUTime);
+                    sb.Append(cqiMetric.CPUTime);
                     sb.Append(",");
                     // Append round trip time
-                    sb.Append(mCqiMetric.rtt);
+                    sb.Append(cqiMetric.rtt);
                     sb.Append(",");
 
                     // Append latency
-                    sb.Append(mCqiMetric.Latency);
+                    sb.Append(cqiMetric.Latency);
                     sb.Append(",");
                     // Append printer bandwidth
-                    sb.Append(mCqiMetric.OutPutPrinterBandwidth);
+                    sb.Append(cqiMetric.OutPutPrinterBandwidth);
                     sb.Append(",");
                     // Append input drive bandwidth
-                    sb.Append(mCqiMetric.InputDriveBandwidth);
+                    sb.Append(cqiMetric.InputDriveBandwidth);
                     sb.Append(",");
                     // Append output drive bandwidth
-                    sb.Append(mCqiMetric.OutputDriveBandwidth);
+                    sb.Append(cqiMetric.OutputDriveBandwidth);
                     sb.Append(",");
                     // Append FPS Value
-                    sb.Append(mCqiMetric.fps);
+                    sb.Append(cqiMetric.fps);
                     sb.Append(",");
                     // Append ICA State. Used to sort the CSV.
-                    sb.Append(mCqiMetric.ICAState);
+                    sb.Append(cqiMetric.ICAState);
 
                     sb.Append(",");
                     // Append timestamp
                     sb.Append(timestamp);
                     sb.Append(",");
                     // Append Is UDP active
-                    sb.Append(mCqiMetric.IsUDP);
+                    sb.Append(cqiMetric.IsUDP);
                     sb.Append(",");
                     // Append SessionId. This information is added for easier debugging at later stages.
-                    sb.Append(mCqiMetric.SessionID);
+                    sb.Append(cqiMetric.SessionID);
 
                     sb.Append(Environment.NewLine);
                 }
 
                 // All rows are built in memory and appended in a single write.
-                using (mWriter = new StreamWriter(CSVFile, true, encoding))
+                using (writer = new StreamWriter(CSVFile, true, encoding))
                 {
-                    mWriter.Write(sb.ToString());
+                    writer.Write(sb.ToString());
                 }
             }
         }
