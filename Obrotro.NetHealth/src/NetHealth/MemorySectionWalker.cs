@@ -306,12 +306,12 @@ namespace Obrotro.NetHealth
 
             // A missing or unreadable section gives an empty sequence, so the loop finds no entry
             // and no event is raised.
-            var filteredFields = metricsBySession ?? Enumerable.Empty<KeyValuePair<string, CQIMetricsUI>>();
-            foreach (var field in filteredFields)
+            var sessionEntries = metricsBySession ?? Enumerable.Empty<KeyValuePair<string, CQIMetricsUI>>();
+            foreach (var entry in sessionEntries)
             {
-                if (field.Key == thisSessionId)
+                if (entry.Key == thisSessionId)
                 {
-                    cqiMetricsUI = field.Value;
+                    cqiMetricsUI = entry.Value;
                     break;
                 }
             }
