@@ -306,7 +306,8 @@ namespace Obrotro.Health.api
             try
             {
                 // Machine policy comes first, then user policy: GetValue takes the first key that
-                // has the value. Each read passes the current field as its fallback, so a missing value keeps the hard-coded default.
+                // has the value. Each read passes the current field as its fallback, so a missing
+                // value keeps the hard-coded default.
                 RegistryKey[] registryPreferenceSequence = new[] { Registry.LocalMachine, Registry.CurrentUser };
 
                 #region CQI
